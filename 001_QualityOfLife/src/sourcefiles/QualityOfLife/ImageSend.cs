@@ -1,0 +1,11 @@
+using TMPro;
+using UnityEngine;
+
+namespace QualityOfLife;
+
+public class QolChatLine : MonoBehaviour
+{
+    public ChatLineData Data;
+    public string Original;
+    public float BaseSize;
+}

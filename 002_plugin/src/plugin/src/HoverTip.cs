@@ -1,0 +1,48 @@
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace MoreGamemodes
+{
+	// a hover tip for any UI element, shown through the game's own TooltipSystem
+	internal class HoverTip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
+	{
+		public string Text;
+		private TooltipTrigger key;
+
+		public void OnPointerEnter(PointerEventData eventData)
+		{
+			TooltipSystem sys = TooltipSystem.Instance;
+			if (sys == null || string.IsNullOrEmpty(Text)) return;
+			if (key == null)
+			{
+				// the TooltipTrigger goes on the nearest Graphic
+				Graphic g = GetComponent<Graphic>() ?? GetComponentInChildren<Graphic>();
+				key = (g != null ? g.gameObject : gameObject).AddComponent<TooltipTrigger>();
+				key.enabled = false;   // its own hover code must never run
+			}
+			Canvas canvas = GetComponentInParent<Canvas>();
+			if (canvas == null) return;
+
+			sys.ShowTooltip(key, canvas.rootCanvas, Text, false, false);
+
+			// the tip draws above every other canvas
+			Tooltip shown = sys.activeTooltip;
+			if (shown == null) return;
+			Canvas top = shown.GetComponent<Canvas>() ?? shown.gameObject.AddComponent<Canvas>();
+			top.overrideSorting = true;
+			top.sortingOrder = 32000;
+		}
+
+		public void OnPointerExit(PointerEventData eventData)
+		{
+			Hide();
+		}
+
+		private void OnDisable() { Hide(); }
+		private void Hide()
+		{
+			if (key != null && TooltipSystem.Instance != null) TooltipSystem.Instance.HideTooltip(key);
+		}
+	}
+}
