@@ -765,7 +765,7 @@ namespace MindnightModsLauncher
             }
             pressed = hit;
             if (pressed != null) { pressed.Pressed = true; Invalidate(); }
-            else { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); } // drag the window
+            else try { ReleaseCapture(); SendMessage(Handle, 0xA1, 2, 0); } catch (TypeLoadException) { } // drag the window (no user32 under Mono)
         }
 
         protected override void OnMouseUp(MouseEventArgs e)
