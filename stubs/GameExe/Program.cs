@@ -1,0 +1,104 @@
+// Stand-in for MINDNIGHT.exe, the game's executable: boots the engine and the game, starts BepInEx as Doorstop
+// would, opens the main menu, then plays the player commands read from standard input until its end.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Mindnight;
+using UnityEngine;
+
+internal static class Program
+{
+    private static string managed;
+
+    private static int Main()
+    {
+        string exe = Assembly.GetEntryAssembly().Location;
+        managed = Path.Combine(Path.GetDirectoryName(exe), "MINDNIGHT_Data", "Managed");
+        AppDomain.CurrentDomain.AssemblyResolve += Resolve;
+        return Player.Run(exe);
+    }
+
+    // The engine and game assemblies live in MINDNIGHT_Data/Managed, as in a Unity build.
+    private static Assembly Resolve(object sender, ResolveEventArgs e)
+    {
+        string name = new AssemblyName(e.Name).Name;
+        var loaded = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name);
+        if (loaded != null) return loaded;
+        string path = Path.Combine(managed, name + ".dll");
+        return File.Exists(path) ? Assembly.LoadFrom(path) : null;
+    }
+}
+
+internal static class Player
+{
+    private static int printed;
+
+    internal static int Run(string exe)
+    {
+        string root = Path.GetDirectoryName(exe);
+        GameHost.Boot();
+        if (DoorstopEnabled(root)) StartBepInEx(root, exe);
+        GameHost.ShowMainMenu();
+        EngineHost.Run(0.5f);
+        PrintSent();
+        string line;
+        while ((line = Console.In.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            if (line == "quit") return 0;
+            try { Command(line); }
+            catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
+            for (int i = 0; i < 3; i++) EngineHost.Frame();
+            PrintSent();
+        }
+        EngineHost.Run(2f);
+        PrintSent();
+        return 0;
+    }
+
+    private static void Command(string line)
+    {
+        int space = line.IndexOf(' ');
+        string cmd = space < 0 ? line : line.Substring(0, space);
+        string arg = space < 0 ? "" : line.Substring(space + 1).Trim();
+        switch (cmd)
+        {
+            case "wait": EngineHost.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
+            case "click":
+                var go = EngineHost.Find(arg);
+                if (go == null) Console.WriteLine("no active object " + arg);
+                else if (!EngineHost.Click(go)) Console.WriteLine("nothing to click on " + arg);
+                break;
+            case "key": EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
+            case "type": EngineHost.Type(arg.Replace("\\n", "\n")); break;
+            case "chat": GameHost.Chat(arg); break;
+            case "recv": GameHost.Receive(arg); break;
+            case "dump": foreach (string l in EngineHost.Dump()) Console.WriteLine(l); break;
+            default: Console.WriteLine("unknown command " + cmd); break;
+        }
+    }
+
+    // What the client sent to the (stand-in) server, so a player sees it.
+    private static void PrintSent()
+    {
+        var sent = NetworkManager.Instance.Sent;
+        while (printed < sent.Count) Console.WriteLine("sent " + JsonUtility.ToJson(sent[printed++]));
+    }
+
+    private static bool DoorstopEnabled(string root)
+    {
+        string ini = Path.Combine(root, "doorstop_config.ini");
+        return File.Exists(ini) && File.Exists(Path.Combine(root, "BepInEx", "core", "BepInEx.dll"))
+            && File.ReadAllLines(ini).Any(l => l.Replace(" ", "").Equals("enabled=true", StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static void StartBepInEx(string root, string exe)
+    {
+        var chainloader = Assembly.LoadFrom(Path.Combine(root, "BepInEx", "core", "BepInEx.dll")).GetType("BepInEx.Bootstrap.Chainloader", true);
+        chainloader.GetMethod("Initialize").Invoke(null, new object[] { exe });
+        chainloader.GetMethod("Start").Invoke(null, null);
+    }
+}

@@ -1,0 +1,409 @@
+// Stand-in for Unity's UnityEngine.UI controls: Selectable, Button, Toggle, Slider, Scrollbar, ScrollRect, Dropdown, InputField.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    [Serializable]
+    public struct ColorBlock
+    {
+        public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
+        public float colorMultiplier, fadeDuration;
+        public static ColorBlock defaultColorBlock => new ColorBlock
+        {
+            normalColor = Color.white, highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
+            pressedColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 1f), selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
+            disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f), colorMultiplier = 1f, fadeDuration = 0.1f,
+        };
+    }
+
+    [Serializable]
+    public struct SpriteState
+    {
+        public Sprite highlightedSprite, pressedSprite, selectedSprite, disabledSprite;
+    }
+
+    public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public bool interactable { get; set; } = true;
+        public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public SpriteState spriteState { get; set; }
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public Graphic targetGraphic { get; set; }
+        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
+
+        // Interactable, and no CanvasGroup above says otherwise.
+        public virtual bool IsInteractable()
+        {
+            if (!interactable) return false;
+            for (var t = transform; t is not null; t = t.m_Parent)
+            {
+                var g = t.gameObject.GetComponent<CanvasGroup>();
+                if (g != null && g.enabled && !g.interactable) return false;
+                if (g != null && g.enabled && g.ignoreParentGroups) break;
+            }
+            return true;
+        }
+        public virtual void Select() => EventSystem.Select(gameObject);
+        public virtual void OnPointerDown(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsInteractable()) Select(); }
+        public virtual void OnPointerUp(PointerEventData eventData) { }
+        public virtual void OnPointerEnter(PointerEventData eventData) { }
+        public virtual void OnPointerExit(PointerEventData eventData) { }
+        public virtual void OnSelect(BaseEventData eventData) { }
+        public virtual void OnDeselect(BaseEventData eventData) { }
+    }
+
+    public class Button : Selectable, IPointerClickHandler
+    {
+        [Serializable] public class ButtonClickedEvent : UnityEvent { }
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) onClick.Invoke();
+        }
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        public enum ToggleTransition { None, Fade }
+        [Serializable] public class ToggleEvent : UnityEvent<bool> { }
+        public ToggleEvent onValueChanged = new ToggleEvent();
+        public Graphic graphic;
+        public ToggleTransition toggleTransition = ToggleTransition.Fade;
+        [SerializeField] bool m_IsOn;
+        [SerializeField] ToggleGroup m_Group;
+
+        public ToggleGroup group
+        {
+            get => m_Group;
+            set { m_Group?.UnregisterToggle(this); m_Group = value; if (value != null && IsActive()) value.RegisterToggle(this); }
+        }
+        public bool isOn { get => m_IsOn; set => Set(value, true); }
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        void Set(bool value, bool send)
+        {
+            if (m_IsOn == value) return;
+            m_IsOn = value;
+            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive() && (m_IsOn || !m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
+            {
+                m_IsOn = true;
+                m_Group.NotifyToggleOn(this, send);
+            }
+            if (send) onValueChanged.Invoke(m_IsOn);
+        }
+
+        protected override void OnEnable() { m_Group?.RegisterToggle(this); }
+        protected override void OnDisable() { m_Group?.UnregisterToggle(this); }
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) isOn = !isOn;
+        }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        [NonSerialized] readonly List<Toggle> m_Toggles = new List<Toggle>();
+        public bool allowSwitchOff { get; set; }
+        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
+        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
+        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
+        {
+            foreach (var t in m_Toggles.ToArray())
+                if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
+        }
+        public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
+        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            bool old = allowSwitchOff;
+            allowSwitchOff = true;
+            foreach (var t in m_Toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
+            allowSwitchOff = old;
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
+        [Serializable] public class SliderEvent : UnityEvent<float> { }
+        [SerializeField] float m_Value;
+        public RectTransform fillRect { get; set; }
+        public RectTransform handleRect { get; set; }
+        public Direction direction { get; set; }
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public bool wholeNumbers { get; set; }
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+        public float value { get => wholeNumbers ? Mathf.Round(m_Value) : m_Value; set => Set(value, true); }
+        public float normalizedValue { get => Mathf.InverseLerp(minValue, maxValue, value); set => this.value = Mathf.Lerp(minValue, maxValue, value); }
+        public void SetValueWithoutNotify(float input) => Set(input, false);
+        void Set(float input, bool send)
+        {
+            float v = Mathf.Clamp(input, minValue, maxValue);
+            if (wholeNumbers) v = Mathf.Round(v);
+            if (m_Value == v) return;
+            m_Value = v;
+            if (send) onValueChanged.Invoke(v);
+        }
+    }
+
+    public class Scrollbar : Selectable
+    {
+        public float value { get; set; }
+        public float size { get; set; } = 0.2f;
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
+        public bool horizontal { get; set; } = true;
+        public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public Scrollbar horizontalScrollbar { get; set; }
+        public Scrollbar verticalScrollbar { get; set; }
+        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
+        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
+
+        // Content bounds in the viewport's space (content is assumed a direct, unscaled child of the viewport).
+        Rect View => (viewport != null ? viewport : (RectTransform)transform).rect;
+        Rect Content { get { var r = content.rect; var p = (Vector2)content.localPosition; return new Rect(r.position + p, r.size); } }
+
+        float GetNormalized(int axis)
+        {
+            if (content == null) return 0f;
+            Rect v = View, c = Content;
+            float hidden = c.size[axis] - v.size[axis];
+            if (hidden <= 0f) return v.min[axis] > c.min[axis] ? 1f : 0f;
+            return (v.min[axis] - c.min[axis]) / hidden;
+        }
+
+        void SetNormalized(float value, int axis)
+        {
+            if (content == null) return;
+            Rect v = View, c = Content;
+            float hidden = c.size[axis] - v.size[axis];
+            float delta = v.min[axis] - value * hidden - c.min[axis];
+            var ap = content.anchoredPosition;
+            ap[axis] += delta;
+            content.anchoredPosition = ap;
+        }
+    }
+
+    public class Dropdown : Selectable, IPointerClickHandler
+    {
+        protected internal class DropdownItem : MonoBehaviour, IPointerEnterHandler
+        {
+            [SerializeField] Text m_Text;
+            [SerializeField] Image m_Image;
+            [SerializeField] RectTransform m_RectTransform;
+            [SerializeField] Toggle m_Toggle;
+            public Text text { get => m_Text; set => m_Text = value; }
+            public Image image { get => m_Image; set => m_Image = value; }
+            public RectTransform rectTransform { get => m_RectTransform; set => m_RectTransform = value; }
+            public Toggle toggle { get => m_Toggle; set => m_Toggle = value; }
+            public virtual void OnPointerEnter(PointerEventData eventData) => EventSystem.Select(gameObject);
+        }
+
+        [Serializable]
+        public class OptionData
+        {
+            public OptionData() { }
+            public OptionData(string text) { this.text = text; }
+            public OptionData(Sprite image) { this.image = image; }
+            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        [Serializable] public class OptionDataList { public List<OptionData> options { get; set; } = new List<OptionData>(); }
+        [Serializable] public class DropdownEvent : UnityEvent<int> { }
+
+        [SerializeField] int m_Value;
+        [SerializeField] OptionDataList m_Options = new OptionDataList();
+        [NonSerialized] GameObject m_Dropdown;
+        [NonSerialized] List<DropdownItem> m_Items = new List<DropdownItem>();
+        [NonSerialized] bool validTemplate;
+
+        public RectTransform template { get; set; }
+        public Text captionText { get; set; }
+        public Image captionImage { get; set; }
+        public Text itemText { get; set; }
+        public Image itemImage { get; set; }
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+        public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
+        public int value { get => m_Value; set => Set(value, true); }
+        public void SetValueWithoutNotify(int input) => Set(input, false);
+
+        void Set(int v, bool send)
+        {
+            if (v == m_Value || options.Count == 0) return;
+            m_Value = Mathf.Clamp(v, 0, options.Count - 1);
+            RefreshShownValue();
+            if (send) onValueChanged.Invoke(m_Value);
+        }
+
+        public void AddOptions(List<string> options) { this.options.AddRange(options.Select(s => new OptionData(s))); RefreshShownValue(); }
+        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
+        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
+
+        protected override void Awake() { if (template != null) template.gameObject.SetActive(false); }
+        protected override void Start() => RefreshShownValue();
+        protected override void OnDisable() => Hide();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void RefreshShownValue()
+        {
+            var data = options.Count > 0 ? options[Mathf.Clamp(m_Value, 0, options.Count - 1)] : null;
+            if (captionText != null) captionText.text = data?.text ?? "";
+            if (captionImage != null) { captionImage.sprite = data?.image; captionImage.enabled = captionImage.sprite != null; }
+        }
+
+        public virtual void OnPointerClick(PointerEventData eventData) => Show();
+
+        // The list is a copy of the template beside it with one item (a copy of the template's Toggle) per option.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Show()
+        {
+            if (!IsActive() || !IsInteractable() || m_Dropdown != null) return;
+            if (!validTemplate && !SetupTemplate()) return;
+            var list = Instantiate(template.gameObject, template.parent, false);
+            list.name = "Dropdown List";
+            list.SetActive(true);
+            m_Dropdown = list;
+            var itemTemplate = list.GetComponentInChildren<DropdownItem>();
+            var content = (RectTransform)itemTemplate.rectTransform.parent;
+            itemTemplate.gameObject.SetActive(true);
+            float h = itemTemplate.rectTransform.rect.height;
+            var pos = itemTemplate.rectTransform.anchoredPosition;
+            m_Items.Clear();
+            for (int i = 0; i < options.Count; i++)
+            {
+                var data = options[i];
+                var item = Instantiate(itemTemplate, content, false);
+                item.gameObject.name = "Item " + i + (data.text != null ? ": " + data.text : "");
+                item.rectTransform.anchoredPosition = new Vector2(pos.x, pos.y - h * i);
+                if (item.toggle != null) item.toggle.isOn = false;
+                if (item.text != null) item.text.text = data.text;
+                if (item.image != null) { item.image.sprite = data.image; item.image.enabled = data.image != null; }
+                m_Items.Add(item);
+                if (item.toggle == null) continue;
+                item.toggle.isOn = m_Value == i;
+                item.toggle.onValueChanged.AddListener(x => OnSelectItem(item.toggle));
+                if (item.toggle.isOn) item.toggle.Select();
+            }
+            var sd = content.sizeDelta;
+            sd.y = h * m_Items.Count;
+            content.sizeDelta = sd;
+            itemTemplate.gameObject.SetActive(false);
+        }
+
+        public void Hide()
+        {
+            if (m_Dropdown == null) return;
+            m_Dropdown.SetActive(false);
+            Destroy(m_Dropdown);
+            m_Dropdown = null;
+            m_Items.Clear();
+            if (IsActive()) Select();
+        }
+
+        bool SetupTemplate()
+        {
+            var toggle = template != null ? template.GetComponentInChildren<Toggle>(true) : null;
+            if (toggle == null || toggle.transform == template || itemText != null && !itemText.transform.IsChildOf(toggle.transform))
+            {
+                Debug.LogError("The dropdown template is not valid. The template must have a child GameObject with a Toggle component serving as the item.");
+                return false;
+            }
+            var item = toggle.GetComponent<DropdownItem>() ?? toggle.gameObject.AddComponent<DropdownItem>();
+            item.text = itemText;
+            item.image = itemImage;
+            item.toggle = toggle;
+            item.rectTransform = (RectTransform)toggle.transform;
+            return validTemplate = true;
+        }
+
+        void OnSelectItem(Toggle toggle)
+        {
+            if (!toggle.isOn) toggle.isOn = true;
+            int index = toggle.transform.GetSiblingIndex() - 1;   // the item template is the first child
+            if (index < 0) return;
+            value = index;
+            Hide();
+        }
+    }
+
+    public class InputField : Selectable, IPointerClickHandler, IEditable
+    {
+        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        [Serializable] public class OnChangeEvent : UnityEvent<string> { }
+        [Serializable] public class SubmitEvent : UnityEvent<string> { }
+        [SerializeField] string m_Text = "";
+        [NonSerialized] bool m_Focused;
+
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public int characterLimit { get; set; }
+        public LineType lineType { get; set; }
+        public bool multiLine => lineType != LineType.SingleLine;
+        public bool readOnly { get; set; }
+        public int caretPosition { get; set; }
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public bool isFocused => m_Focused;
+        public string text { get => m_Text; set => Set(value, true); }
+        public void SetTextWithoutNotify(string input) => Set(input, false);
+
+        void Set(string v, bool send)
+        {
+            v = v ?? "";
+            if (!multiLine) v = v.Replace("\n", "").Replace("\r", "");
+            if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+            if (m_Text == v) return;
+            m_Text = v;
+            caretPosition = Mathf.Min(caretPosition, v.Length);
+            UpdateLabel();
+            if (send) onValueChanged.Invoke(v);
+        }
+
+        void UpdateLabel()
+        {
+            if (textComponent != null) textComponent.text = m_Text;
+            if (placeholder != null) placeholder.enabled = m_Text.Length == 0;
+        }
+
+        protected override void OnEnable() => UpdateLabel();
+
+        public void ActivateInputField()
+        {
+            if (!IsActive() || !IsInteractable()) return;
+            if (EventSystem.selected != gameObject) EventSystem.Select(gameObject);
+            if (!m_Focused) { m_Focused = true; caretPosition = m_Text.Length; }
+        }
+        public void DeactivateInputField()
+        {
+            if (!m_Focused) return;
+            m_Focused = false;
+            onEndEdit.Invoke(m_Text);
+        }
+        public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
+        public void MoveTextStart(bool shift) => caretPosition = 0;
+
+        public override void OnSelect(BaseEventData eventData) => ActivateInputField();
+        public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
+
+        bool IEditable.Focused => m_Focused && IsActive() && !readOnly;
+        void IEditable.TypeChar(char c) { int at = Mathf.Min(caretPosition, m_Text.Length); text = m_Text.Insert(at, c.ToString()); caretPosition = at + 1; }
+        void IEditable.Submit() { if (lineType == LineType.MultiLineNewline) ((IEditable)this).TypeChar('\n'); else DeactivateInputField(); }
+    }
+}
