@@ -50,7 +50,7 @@ static class Store {
             players.Add(new System.Collections.Generic.Dictionary<string, object> {
                 ["Slot"] = p.Slot, ["Name"] = p.Name, ["Color"] = p.Color, ["Number"] = p.Number,
                 ["Tag"] = p.Tag, ["Notes"] = p.Notes, ["PopupPlaced"] = p.PopupPlaced,
-                ["PopupX"] = p.PopupX, ["PopupY"] = p.PopupY });
+                ["PopupX"] = p.PopupX, ["PopupY"] = p.PopupY, ["Align"] = p.Align });
         var chat = new System.Collections.Generic.List<object>();
         foreach (var c in s.Chat)
             chat.Add(new System.Collections.Generic.Dictionary<string, object> {
@@ -78,7 +78,7 @@ static class Store {
             s.Players.Add(new PlayerData {
                 Slot = MiniJson.Int(d, "Slot"), Name = MiniJson.Str(d, "Name"), Color = MiniJson.Int(d, "Color"),
                 Number = MiniJson.Int(d, "Number"), Tag = MiniJson.Int(d, "Tag"), Notes = MiniJson.Str(d, "Notes"),
-                PopupPlaced = MiniJson.Bool(d, "PopupPlaced"), PopupX = MiniJson.Int(d, "PopupX"), PopupY = MiniJson.Int(d, "PopupY") });
+                PopupPlaced = MiniJson.Bool(d, "PopupPlaced"), PopupX = MiniJson.Int(d, "PopupX"), PopupY = MiniJson.Int(d, "PopupY"), Align = MiniJson.Int(d, "Align") });
         }
         foreach (var it in MiniJson.List(o, "Chat")) {
             var d = it as System.Collections.Generic.Dictionary<string, object>; if (d == null) continue;

@@ -183,11 +183,10 @@ namespace MindnightModsLauncher
             return !IsOlder(DllVersion(path), mod.Version);
         }
 
-        // The loader (winhttp.dll) and the core: what the real BepInEx 5 zip lays out.
+        // The core is what the game loads BepInEx from.
         public static bool BepInExInstalled(string gameDir)
         {
-            return File.Exists(Path.Combine(gameDir, "BepInEx", "core", "BepInEx.dll"))
-                && File.Exists(Path.Combine(gameDir, "winhttp.dll"));
+            return File.Exists(Path.Combine(gameDir, "BepInEx", "core", "BepInEx.dll"));
         }
 
         // bepinex.url may also be a file name beside the manifest (handy for a local feed).

@@ -72,7 +72,12 @@ internal static class Player
                 if (go == null) Console.WriteLine("no active object " + arg);
                 else if (!EngineHost.Click(go)) Console.WriteLine("nothing to click on " + arg);
                 break;
-            case "key": EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), arg, true)); break;
+            case "hover": Pointer.Hover(EngineHost.Find(arg), arg); break;
+            case "rclick":
+            case "dclick": Pointer.Click(EngineHost.Find(arg), arg, cmd == "dclick"); break;
+            case "drag": Pointer.Drag(arg); break;
+            case "inspect": Pointer.Inspect(EngineHost.Find(arg), arg); break;
+            case "key": foreach (var k in arg.Split('+')) EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;   // "A+B": together
             case "type": EngineHost.Type(arg.Replace("\\n", "\n")); break;
             case "chat": GameHost.Chat(arg); break;
             case "recv": GameHost.Receive(arg); break;
@@ -100,5 +105,51 @@ internal static class Player
         var chainloader = Assembly.LoadFrom(Path.Combine(root, "BepInEx", "core", "BepInEx.dll")).GetType("BepInEx.Bootstrap.Chainloader", true);
         chainloader.GetMethod("Initialize").Invoke(null, new object[] { exe });
         chainloader.GetMethod("Start").Invoke(null, null);
+    }
+}
+
+// The mouse moves onto an object: the last hovered ones get pointer exit, this one and its parents enter.
+// Apart from Player, whose fields load before the engine assemblies resolve.
+internal static class Pointer
+{
+    private static GameObject hovered;
+    internal static void Hover(GameObject go, string name)
+    {
+        if (go == null) { Console.WriteLine("no active object " + name); return; }
+        var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
+        for (var t = hovered != null ? hovered.transform : null; t != null; t = t.parent)
+            UnityEngine.EventSystems.ExecuteEvents.Execute(t.gameObject, data, UnityEngine.EventSystems.ExecuteEvents.pointerExitHandler);
+        for (var t = (hovered = go).transform; t != null; t = t.parent)
+            UnityEngine.EventSystems.ExecuteEvents.Execute(t.gameObject, data, UnityEngine.EventSystems.ExecuteEvents.pointerEnterHandler);
+    }
+
+    // A right click, or a double click (a click, then one with clickCount 2).
+    internal static void Click(GameObject go, string name, bool twice)
+    {
+        if (go == null) { Console.WriteLine("no active object " + name); return; }
+        bool ok = twice ? EngineHost.Click(go) && EngineHost.Click(go, UnityEngine.EventSystems.PointerEventData.InputButton.Left, 2)
+            : EngineHost.Click(go, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+        if (!ok) Console.WriteLine("nothing to click on " + name);
+    }
+
+    // What a dump leaves out of one object: where its centre is on screen, its size and its text's font size.
+    internal static void Inspect(GameObject go, string name)
+    {
+        if (go == null) { Console.WriteLine("no active object " + name); return; }
+        var rt = go.transform as RectTransform;
+        Vector2 at = rt != null ? (Vector2)rt.TransformPoint(rt.rect.center) : (Vector2)go.transform.position;
+        float? font = go.GetComponent<TMPro.TMP_Text>()?.fontSize ?? go.GetComponent<UnityEngine.UI.Text>()?.fontSize;
+        Console.WriteLine(FormattableString.Invariant($"inspect {name}: at {at.x},{at.y} size {(rt != null ? rt.rect.width + "x" + rt.rect.height : "-")} font {(font.HasValue ? font.ToString() : "-")}"));
+    }
+
+    // "drag NAME DX DY": by that many screen pixels, y up.
+    internal static void Drag(string arg)
+    {
+        string[] p = arg.Split(' ');
+        string name = string.Join(" ", p, 0, Math.Max(0, p.Length - 2));
+        var go = EngineHost.Find(name);
+        if (go == null) Console.WriteLine("no active object " + name);
+        else if (!EngineHost.Drag(go, new Vector2(float.Parse(p[p.Length - 2], CultureInfo.InvariantCulture), float.Parse(p[p.Length - 1], CultureInfo.InvariantCulture))))
+            Console.WriteLine("nothing to drag on " + name);
     }
 }

@@ -118,9 +118,15 @@ namespace Mindnight.UI.Chat
 
         public static string ColorReplacePatternHex(string hex) => "<color=" + hex + ">$0</color>";
 
+        // One pass over the line as written: where matches overlap, the higher priority (then the earlier) wins.
         internal string Apply(string text)
         {
-            foreach (var pair in findPairs) text = pair.Regex.Replace(text, pair.Replacement);
+            var taken = new List<KeyValuePair<FindReplacePair, Match>>();
+            foreach (var hit in findPairs.SelectMany(p => p.Regex.Matches(text).Cast<Match>().Where(m => m.Length > 0)
+                         .Select(m => new KeyValuePair<FindReplacePair, Match>(p, m))).OrderByDescending(h => h.Key.Priority).ThenBy(h => h.Value.Index))
+                if (!taken.Any(t => hit.Value.Index < t.Value.Index + t.Value.Length && t.Value.Index < hit.Value.Index + hit.Value.Length)) taken.Add(hit);
+            foreach (var t in taken.OrderByDescending(t => t.Value.Index))
+                text = text.Substring(0, t.Value.Index) + t.Value.Result(t.Key.Replacement) + text.Substring(t.Value.Index + t.Value.Length);
             return text;
         }
     }

@@ -218,8 +218,9 @@ namespace Mindnight
         public void SetMusicVol(float v) => music = Mathf.Clamp01(v);
         public float GetVoiceVol() => voice;
         public void SetVoiceVol(float v) => voice = Mathf.Clamp01(v);
-        // The game keeps these in its player prefs; the stand-in keeps them for the session.
-        public void SaveSoundSettings() { }
+        // The game keeps these in its player prefs; the stand-in keeps them for the session and says so.
+        public void SaveSoundSettings() => Debug.Log(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            "Sound settings saved: master {0:0.##}, fx {1:0.##}, music {2:0.##}, voice {3:0.##}", master, fx, music, voice));
     }
 
     public class AccountControl

@@ -484,7 +484,8 @@ namespace Mindnight.UI
             item.gameObject.SetActive(true);
             item.imgIcon.sprite = role == GuyRole.SYSTEMADMINISTRATOR ? item.AdminSprite : role == GuyRole.SCRIPTIE ? item.ScriptieSprite
                 : role == GuyRole.AGENT ? Assets.AgentLogo : Assets.HackerLogo;
-            item.txtRole.text = (playerName != null ? playerName + ": " : "") + Scenery.RoleName(role);
+            item.txtName.text = playerName ?? "";
+            item.txtRole.text = Scenery.RoleName(role);
             item.GetComponent<TooltipTrigger>().tooltipString = tooltip;
             return item;
         }
@@ -495,6 +496,7 @@ namespace Mindnight.UI
         public Image imgIcon;
         public Text txtRole;
         public Sprite AdminSprite, ScriptieSprite;
+        [SerializeField] internal Text txtName;   // the player a row is about, beside the role
     }
 
     public class pnlIntro : MonoBehaviour

@@ -259,7 +259,8 @@ namespace Mindnight
             info.gameObject.AddComponent<VerticalLayoutGroup>();
             var item = Rect("PlayerInfoItem", info, 0, 0, 380, 40).gameObject.AddComponent<PlayerInfoItem>();
             item.imgIcon = Img(item.transform, "imgIcon", Assets.White, -170, 0, 32, 32);
-            item.txtRole = Label(item.transform, "txtRole", "", 20, 0, 330, 36, 22);
+            item.txtName = Label(item.transform, "txtName", "", -60, 0, 200, 36, 22);
+            item.txtRole = Label(item.transform, "txtRole", "", 100, 0, 150, 36, 22);
             item.AdminSprite = Assets.AdminIcon;
             item.ScriptieSprite = Assets.ScriptieIcon;
             item.gameObject.AddComponent<TooltipTrigger>();

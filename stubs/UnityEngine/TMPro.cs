@@ -39,7 +39,6 @@ namespace TMPro
         public bool enableWordWrapping { get; set; } = true;
         public TextOverflowModes overflowMode { get; set; }
         public bool richText { get; set; } = true;
-        public void SetText(string sourceText) => text = sourceText;
         public Vector2 GetPreferredValues() => GetPreferredValues(text);
         public Vector2 GetPreferredValues(string text) => TextMeasure.Size(text, fontSize, richText, 0f);
         public float preferredWidth => GetPreferredValues().x;
@@ -58,27 +57,24 @@ namespace TMPro
 
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
         public LineType lineType { get; set; }
-        public bool multiLine => lineType != LineType.SingleLine;
-        public bool readOnly { get; set; }
         public int caretPosition { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public bool isFocused => m_Focused;
-        public string text { get => m_Text; set => Set(value, true); }
-        public void SetTextWithoutNotify(string input) => Set(input, false);
-
-        void Set(string v, bool send)
+        public string text
         {
-            v = v ?? "";
-            if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
-            if (m_Text == v) return;
-            m_Text = v;
-            caretPosition = Mathf.Min(caretPosition, v.Length);
-            UpdateLabel();
-            if (send) onValueChanged.Invoke(v);
+            get => m_Text;
+            set
+            {
+                var v = value ?? "";
+                if (m_Text == v) return;
+                m_Text = v;
+                caretPosition = Mathf.Min(caretPosition, v.Length);
+                UpdateLabel();
+                onValueChanged.Invoke(v);
+            }
         }
 
         void UpdateLabel()
@@ -107,7 +103,7 @@ namespace TMPro
         public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
 
-        bool IEditable.Focused => m_Focused && IsActive() && !readOnly;
+        bool IEditable.Focused => m_Focused && IsActive();
         void IEditable.TypeChar(char c) { int at = Mathf.Min(caretPosition, m_Text.Length); text = m_Text.Insert(at, c.ToString()); caretPosition = at + 1; }
         // Enter submits, ends the edit and gives up the selection, as TMP does.
         void IEditable.Submit()

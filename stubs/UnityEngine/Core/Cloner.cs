@@ -39,7 +39,6 @@ namespace UnityEngine
             var go = new GameObject(src.name, src.transform is RectTransform ? new[] { typeof(RectTransform) } : Type.EmptyTypes);
             go.m_Active = false;
             go.layer = src.layer;
-            go.tag = src.tag;
             go.transform.m_LocalPosition = src.transform.m_LocalPosition;
             go.transform.m_LocalScale = src.transform.m_LocalScale;
             map[src] = go;

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine.EventSystems;
@@ -22,7 +21,7 @@ namespace UnityEngine
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<KeyValuePair<Object, double>> destroyQueue = new List<KeyValuePair<Object, double>>();
         internal static readonly List<Action> endOfFrame = new List<Action>();
-        static readonly Dictionary<KeyValuePair<System.Type, string>, MethodInfo> messages = new Dictionary<KeyValuePair<System.Type, string>, MethodInfo>();
+        static readonly Dictionary<System.Type, MethodInfo[]> messages = new Dictionary<System.Type, MethodInfo[]>();
 
         public static void Frame()
         {
@@ -35,12 +34,12 @@ namespace UnityEngine
                 if (Live(b) && !b.started)
                 {
                     b.started = true;
-                    if (Send(b, "Start") is IEnumerator r && Live(b)) b.StartCoroutine(r);
+                    if (Send(b, Msg.Start) is IEnumerator r && Live(b)) b.StartCoroutine(r);
                 }
-            foreach (var b in list) if (Live(b) && b.started) Send(b, "Update");
+            foreach (var b in list) if (Has(b, Msg.Update) && Live(b) && b.started) Send(b, Msg.Update);
             StepAll(false);
-            foreach (var b in list) if (Live(b) && b.started) Send(b, "LateUpdate");
-            Layout.RebuildAll();
+            foreach (var b in list) if (Has(b, Msg.LateUpdate) && Live(b) && b.started) Send(b, Msg.LateUpdate);
+            try { Layout.RebuildAll(); } catch (Exception e) { Debug.LogException(e); }
             StepAll(true);
             for (int i = 0; i < destroyQueue.Count; i++)
                 if (destroyQueue[i].Value <= now + 1e-6)
@@ -51,7 +50,8 @@ namespace UnityEngine
                 }
             var later = endOfFrame.ToArray();
             endOfFrame.Clear();
-            foreach (var a in later) a();
+            foreach (var a in later)
+                try { a(); } catch (Exception e) { Debug.LogException(e); }
             Input.EndFrame();
             inFrame = false;
         }
@@ -64,27 +64,50 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);
 
-        // A pointer press and click at the object's centre, as the event system sends them.
-        public static bool Click(GameObject go)
+        // A pointer press and click at the object's centre, as the event system sends them. Another button than
+        // the left one is seen pressed for a frame first (GetMouseButtonDown), as the click comes on the release.
+        public static bool Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
         {
             if (go == null || !go.activeInHierarchy) return false;
             for (var t = go.transform; t is not null; t = t.m_Parent)
             {
                 var g = t.gameObject.GetComponent<CanvasGroup>();
                 if (g != null && g.enabled && !g.blocksRaycasts) return false;
-                if (g != null && g.enabled && g.ignoreParentGroups) break;
             }
             var target = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (target == null) return false;
             var sel = target.GetComponent<Selectable>();
             if (sel != null && !sel.IsInteractable()) return false;
             if (go.transform is RectTransform rt) Input.mousePosition = rt.TransformPoint(rt.rect.center);
-            Input.pending.Add(KeyCode.Mouse0);
-            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, pressPosition = Input.mousePosition, clickCount = 1, pointerPress = target };
+            Input.pending.Add(KeyCode.Mouse0 + (int)button);
+            if (button != PointerEventData.InputButton.Left && !inFrame) Frame();
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, pressPosition = Input.mousePosition, clickCount = clickCount, pointerPress = target, button = button };
             if (ExecuteEvents.GetEventHandler<ISelectHandler>(go) != EventSystem.selected) EventSystem.Select(null);
             var down = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
             if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+            return true;
+        }
+
+        // A left press on the object's centre, moved by `by` screen pixels over a few frames, then released.
+        public static bool Drag(GameObject go, Vector2 by)
+        {
+            var target = go != null && go.activeInHierarchy ? ExecuteEvents.GetEventHandler<IDragHandler>(go) : null;
+            if (target == null) return false;
+            Vector2 start = go.transform is RectTransform rt ? (Vector2)rt.TransformPoint(rt.rect.center) : (Vector2)Input.mousePosition;
+            var data = new PointerEventData(EventSystem.current) { position = start, pressPosition = start, pointerPress = target };
+            Input.mousePosition = start;
+            Input.pending.Add(KeyCode.Mouse0);
+            ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.beginDragHandler);
+            for (int i = 1; i <= 4; i++)
+            {
+                Frame();
+                data.delta = by / 4f;
+                Input.mousePosition = data.position = start + by * (i / 4f);
+                ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
+            }
+            ExecuteEvents.Execute(target, data, ExecuteEvents.endDragHandler);
             return true;
         }
 
@@ -94,11 +117,14 @@ namespace UnityEngine
             var go = EventSystem.selected;
             var f = go != null ? go.GetComponents<IEditable>().FirstOrDefault(e => e.Focused) : null;
             if (f == null) { Debug.LogWarning("Type: no focused input field"); return; }
-            bool enter = text.EndsWith("\n");
-            foreach (var c in enter ? text.Substring(0, text.Length - 1) : text) f.TypeChar(c);
-            if (!enter) return;
-            bool added = Input.down.Add(KeyCode.Return);
-            try { f.Submit(); } finally { if (added) Input.down.Remove(KeyCode.Return); }
+            bool enter = text.EndsWith("\n"), added = false;
+            try
+            {
+                foreach (var c in enter ? text.Substring(0, text.Length - 1) : text) f.TypeChar(c);
+                if (enter) { added = Input.down.Add(KeyCode.Return); f.Submit(); }
+            }
+            catch (Exception e) { Debug.LogException(e); }
+            finally { if (added) Input.down.Remove(KeyCode.Return); }
         }
 
         public static GameObject Find(string nameOrPath) => GameObject.Find(nameOrPath);
@@ -112,7 +138,9 @@ namespace UnityEngine
                     {
                         string text = g.GetComponent<InputField>()?.text ?? g.GetComponent<TMPro.TMP_InputField>()?.text
                             ?? g.GetComponent<Text>()?.text ?? g.GetComponent<TMPro.TMP_Text>()?.text;
-                        lines.Add(text == null ? g.transform.Path : g.transform.Path + " : " + text.Replace("\r", "").Replace("\n", "\\n"));
+                        // An image shows its sprite's name, so a dump tells icons apart.
+                        string sprite = text == null && g.GetComponent<Image>() is Image img && img.enabled && img.sprite != null ? " [" + img.sprite.name + "]" : "";
+                        lines.Add(text == null ? g.transform.Path + sprite : g.transform.Path + " : " + text.Replace("\r", "").Replace("\n", "\\n"));
                     }
             return lines;
         }
@@ -120,15 +148,25 @@ namespace UnityEngine
         static bool Live(MonoBehaviour b) => !b.destroyed && b.awoken && b.enabled && b.gameObject.activeInHierarchy;
 
         // Engine messages are found by name on the behaviour's class chain, private ones included.
-        internal static object Send(MonoBehaviour b, string message)
+        static MethodInfo[] Messages(MonoBehaviour b)
         {
-            var key = new KeyValuePair<System.Type, string>(b.GetType(), message);
-            if (!messages.TryGetValue(key, out var m))
+            if (b.msgs != null) return b.msgs;
+            var type = b.GetType();
+            if (!messages.TryGetValue(type, out var ms))
             {
-                for (var t = key.Key; m == null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
-                messages[key] = m;
+                ms = new MethodInfo[7];
+                for (int i = 0; i < ms.Length; i++)
+                    for (var t = type; ms[i] == null && t != typeof(MonoBehaviour); t = t.BaseType)
+                        ms[i] = t.GetMethod(((Msg)i).ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
+                messages[type] = ms;
             }
+            return b.msgs = ms;
+        }
+        static bool Has(MonoBehaviour b, Msg m) => Messages(b)[(int)m] != null;
+
+        internal static object Send(MonoBehaviour b, Msg message)
+        {
+            var m = Messages(b)[(int)message];
             if (m == null) return null;
             try { return m.Invoke(b, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
@@ -140,15 +178,15 @@ namespace UnityEngine
             if (!b.awoken)
             {
                 b.awoken = true;
-                Send(b, "Awake");
+                Send(b, Msg.Awake);
                 if (b.destroyed || !b.gameObject.activeInHierarchy) return;
             }
-            if (b.enabled && !b.onEnabled) { b.onEnabled = true; Send(b, "OnEnable"); }
+            if (b.enabled && !b.onEnabled) { b.onEnabled = true; Send(b, Msg.OnEnable); }
         }
 
         internal static void Deactivate(MonoBehaviour b, bool objectOff)
         {
-            if (b.onEnabled) { b.onEnabled = false; Send(b, "OnDisable"); }
+            if (b.onEnabled) { b.onEnabled = false; Send(b, Msg.OnDisable); }
             if (objectOff) b.StopAllCoroutines();
         }
 
@@ -198,6 +236,8 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
         }
     }
+
+    internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy }
 
     // What Type() needs from InputField and TMP_InputField.
     internal interface IEditable
@@ -260,10 +300,7 @@ namespace UnityEngine
     {
         volatile bool m_Done;
         public bool isDone => m_Done;
-        public float progress => m_Done ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed;
-        internal void Complete() { m_Done = true; completed?.Invoke(this); }
+        internal void Complete() => m_Done = true;
     }
 
     public static class Time
@@ -293,10 +330,8 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key);
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => down.Contains(KeyCode.Mouse0 + button);
         public static bool GetButtonDown(string buttonName) =>
             buttonName == "Cancel" ? GetKeyDown(KeyCode.Escape) : buttonName == "Submit" && (GetKeyDown(KeyCode.Return) || GetKeyDown(KeyCode.KeypadEnter));
-        public static bool anyKeyDown => down.Count > 0;
     }
 
     public enum KeyCode
@@ -315,34 +350,24 @@ namespace UnityEngine
     }
 
     public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
-    public enum LogType { Error, Assert, Warning, Log, Exception }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
         public static event Action quitting;
 
-        public static bool isPlaying => true;
         public static RuntimePlatform platform =>
             Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         // Nothing is opened here: the request is only logged.
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
+        // Nothing stops here: the host may listen to quitting.
         public static void Quit() => quitting?.Invoke();
-
-        internal static void Log(string text, string trace, LogType type)
-        {
-            Console.WriteLine(type == LogType.Exception ? text + "\n" + trace : text);
-            logMessageReceived?.Invoke(text, trace, type);
-        }
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Log);
-        public static void LogWarning(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Warning);
-        public static void LogError(object message) => Application.Log(message?.ToString() ?? "Null", "", LogType.Error);
-        public static void LogException(Exception exception) =>
-            Application.Log(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
+        public static void Log(object message) => Console.WriteLine(message?.ToString() ?? "Null");
+        public static void LogWarning(object message) => Log(message);
+        public static void LogError(object message) => Log(message);
+        public static void LogException(Exception exception) => Log(exception);
     }
 }

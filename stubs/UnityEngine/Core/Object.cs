@@ -91,7 +91,6 @@ namespace UnityEngine
         [NonSerialized] internal SceneData m_Scene;   // meaningful on roots only
         [NonSerialized] internal bool m_Active = true;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
@@ -109,7 +108,14 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public Scene scene => new Scene(transform.root.gameObject.m_Scene);
         public bool activeSelf => m_Active;
-        public bool activeInHierarchy => m_Active && (transform.m_Parent is null || transform.m_Parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (var t = (Transform)comps[0]; t is not null; t = t.m_Parent) if (!t.go.m_Active) return false;
+                return true;
+            }
+        }
 
         public void SetActive(bool value)
         {
@@ -179,10 +185,15 @@ namespace UnityEngine
         // This object and its descendants, depth first; inactive subtrees skipped unless asked for.
         internal IEnumerable<GameObject> Walk(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
-            yield return this;
-            foreach (var c in transform.children.ToArray())
-                foreach (var g in c.gameObject.Walk(includeInactive)) yield return g;
+            var list = new List<GameObject>();
+            if (includeInactive || activeInHierarchy) Collect(list, includeInactive);
+            return list;
+        }
+        void Collect(List<GameObject> list, bool includeInactive)
+        {
+            list.Add(this);
+            foreach (var c in transform.children)
+                if (includeInactive || c.go.m_Active) c.go.Collect(list, includeInactive);
         }
 
         public static GameObject Find(string name)
@@ -219,7 +230,6 @@ namespace UnityEngine
         [NonSerialized] internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
 
         public T GetComponent<T>() => go.GetComponent<T>();
         public Component GetComponent(Type type) => go.GetComponent(type);
@@ -233,8 +243,8 @@ namespace UnityEngine
             if (destroyed) return;
             if (this is MonoBehaviour mb)
             {
-                if (mb.onEnabled) { mb.onEnabled = false; EngineHost.Send(mb, "OnDisable"); }
-                if (mb.awoken) EngineHost.Send(mb, "OnDestroy");
+                if (mb.onEnabled) { mb.onEnabled = false; EngineHost.Send(mb, Msg.OnDisable); }
+                if (mb.awoken) EngineHost.Send(mb, Msg.OnDestroy);
                 mb.StopAllCoroutines();
                 EngineHost.behaviours.Remove(mb);
             }
@@ -263,6 +273,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] internal bool awoken, onEnabled, started;
+        [NonSerialized] internal System.Reflection.MethodInfo[] msgs;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

@@ -18,7 +18,6 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Texture : Object
     {
@@ -206,24 +205,20 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public struct TextGenerationSettings
     {
         public Font font;
         public int fontSize;
-        public float lineSpacing, scaleFactor;
+        public float scaleFactor;
         public bool richText;
-        public Vector2 generationExtents;
     }
 
     public sealed class TextGenerator
     {
         public float GetPreferredWidth(string str, TextGenerationSettings settings) =>
             TextMeasure.Size(str, settings.fontSize, settings.richText, 0f).x * settings.scaleFactor;
-        public float GetPreferredHeight(string str, TextGenerationSettings settings) =>
-            TextMeasure.Size(str, settings.fontSize, settings.richText, settings.generationExtents.x).y * settings.scaleFactor;
     }
 
     // Text is not laid out with a font: every character is half the font size wide, a line 1.2 times it high.

@@ -23,7 +23,7 @@ namespace UnityEngine
         internal static SceneData Target => building ?? active ?? (active = New(""));
         static SceneData New(string name) { var d = new SceneData(name) { isLoaded = true }; loaded.Add(d); return d; }
 
-        internal static void Load(string name, LoadSceneMode mode, AsyncOperation op)
+        internal static void Load(string name, LoadSceneMode mode)
         {
             if (mode == LoadSceneMode.Single) foreach (var s in loaded.ToArray()) Unload(s);
             var d = New(name);
@@ -34,7 +34,6 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); }
             finally { building = null; }
             d.isLoaded = true;
-            op?.Complete();
             SceneManager.Loaded(new Scene(d), mode);
         }
 
@@ -44,7 +43,6 @@ namespace UnityEngine
             loaded.Remove(d);
             d.isLoaded = false;
             if (active == d) active = loaded.FirstOrDefault();
-            SceneManager.Unloaded(new Scene(d));
         }
     }
 }
@@ -60,34 +58,18 @@ namespace UnityEngine.SceneManagement
         public string name => d?.name;
         public bool isLoaded => d != null && d.isLoaded;
         public bool IsValid() => d != null;
-        public int rootCount => d?.roots.Count ?? 0;
-        public GameObject[] GetRootGameObjects() => d?.roots.Select(t => t.gameObject).ToArray() ?? new GameObject[0];
-        public static bool operator ==(Scene lhs, Scene rhs) => lhs.d == rhs.d;
-        public static bool operator !=(Scene lhs, Scene rhs) => lhs.d != rhs.d;
-        public override bool Equals(object other) => other is Scene s && s.d == d;
-        public override int GetHashCode() => d?.GetHashCode() ?? 0;
     }
 
     // Loads asked for during a frame happen at its end, as in Unity; outside a frame (host code) at once.
     public static class SceneManager
     {
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        public static event UnityAction<Scene> sceneUnloaded;
         internal static void Loaded(Scene s, LoadSceneMode m) => sceneLoaded?.Invoke(s, m);
-        internal static void Unloaded(Scene s) => sceneUnloaded?.Invoke(s);
 
-        public static int sceneCount => SceneData.loaded.Count;
-        public static Scene GetSceneAt(int index) => new Scene(SceneData.loaded[index]);
         public static Scene GetActiveScene() => new Scene(SceneData.active);
         public static Scene GetSceneByName(string name) => new Scene(SceneData.loaded.FirstOrDefault(s => s.name == name));
 
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(() => SceneData.Load(sceneName, mode, null));
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
-        {
-            var op = new AsyncOperation();
-            Queue(() => SceneData.Load(sceneName, mode, op));
-            return op;
-        }
+        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(() => SceneData.Load(sceneName, mode));
         public static AsyncOperation UnloadSceneAsync(string sceneName)
         {
             var op = new AsyncOperation();

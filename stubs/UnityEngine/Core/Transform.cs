@@ -21,18 +21,18 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
-            if (parent == m_Parent) return;
+            if (ReferenceEquals(parent, m_Parent)) return;
             for (var t = parent; t is not null; t = t.m_Parent) if (t == this) return;
             Vector3 pos = position, scale = lossyScale;
             bool was = gameObject.activeInHierarchy;
             var scene = root.gameObject.m_Scene;
             Siblings.Remove(this);
             m_Parent = parent;
-            if (parent != null) parent.children.Add(this);
+            if (parent is not null) parent.children.Add(this);
             else { gameObject.m_Scene = scene; scene.roots.Add(this); }
             if (worldPositionStays)
             {
-                var ps = parent != null ? parent.lossyScale : Vector3.one;
+                var ps = parent is not null ? parent.lossyScale : Vector3.one;
                 localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
                 position = pos;
             }
@@ -49,7 +49,6 @@ namespace UnityEngine
             s.Insert(Math.Max(0, Math.Min(index, s.Count)), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform parent) { for (var t = this; t is not null; t = t.m_Parent) if (t == parent) return true; return false; }
 
         // Direct children by name, or a path "a/b" below this transform; inactive ones included.
@@ -135,7 +134,7 @@ namespace UnityEngine
             get
             {
                 var c = Driving;
-                if (c != null)
+                if (c is not null)
                 {
                     float f = c.scaleFactor;
                     return new Rect(-Screen.width / f / 2f, -Screen.height / f / 2f, Screen.width / f, Screen.height / f);
@@ -175,18 +174,14 @@ namespace UnityEngine
             sizeDelta = sd;
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
-        {
-            var r = rect;
-            fourCornersArray[0] = new Vector3(r.xMin, r.yMin);
-            fourCornersArray[1] = new Vector3(r.xMin, r.yMax);
-            fourCornersArray[2] = new Vector3(r.xMax, r.yMax);
-            fourCornersArray[3] = new Vector3(r.xMax, r.yMin);
-        }
+        // Bottom-left, top-left, top-right, bottom-right.
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {
-            GetLocalCorners(fourCornersArray);
-            for (int i = 0; i < 4; i++) fourCornersArray[i] = TransformPoint(fourCornersArray[i]);
+            var r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin));
         }
     }
 

@@ -13,7 +13,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -22,7 +21,6 @@ namespace UnityEngine.UI
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
         // Preferred size as Unity reports it: the sprite's size at 100 pixels per unit, its border for sliced images.
         internal float Preferred(int axis)
         {
@@ -42,13 +40,10 @@ namespace UnityEngine.UI
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
         public Font font { get; set; }
         public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
         public bool supportRichText { get; set; } = true;
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
-        public float lineSpacing { get; set; } = 1f;
-        public bool resizeTextForBestFit { get; set; }
         public float preferredWidth => TextMeasure.Size(text, fontSize, supportRichText, 0f).x;
         public float preferredHeight =>
             TextMeasure.Size(text, fontSize, supportRichText, horizontalOverflow == HorizontalWrapMode.Wrap ? rectTransform.rect.width : 0f).y;
@@ -57,8 +52,7 @@ namespace UnityEngine.UI
         public TextGenerator cachedTextGeneratorForLayout => cachedTextGenerator;
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            font = font, fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
-            scaleFactor = pixelsPerUnit, generationExtents = extents,
+            font = font, fontSize = fontSize, richText = supportRichText, scaleFactor = pixelsPerUnit,
         };
     }
 
@@ -93,13 +87,12 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour { }
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+    public class Mask : UIBehaviour { }
     public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
     }
     public class Outline : Shadow { }
 }

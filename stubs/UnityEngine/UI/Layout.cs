@@ -12,9 +12,6 @@ namespace UnityEngine.UI
         public virtual float minHeight { get; set; } = -1f;
         public virtual float preferredWidth { get; set; } = -1f;
         public virtual float preferredHeight { get; set; } = -1f;
-        public virtual float flexibleWidth { get; set; } = -1f;
-        public virtual float flexibleHeight { get; set; } = -1f;
-        public virtual int layoutPriority { get; set; } = 1;
     }
 
     public abstract class LayoutGroup : UIBehaviour
@@ -45,7 +42,6 @@ namespace UnityEngine.UI
     public static class LayoutRebuilder
     {
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot) { if (layoutRoot != null) Layout.Apply(layoutRoot); }
-        public static void MarkLayoutForRebuild(RectTransform rect) { }
     }
 
     // Runs each frame after LateUpdate and on demand: sizes are set horizontally first, then vertically.
@@ -61,20 +57,17 @@ namespace UnityEngine.UI
 
         internal static void Apply(RectTransform root) { Set(root, 0); Set(root, 1); }
 
-        static T Enabled<T>(GameObject g) where T : Behaviour
-        {
-            foreach (var c in g.comps) if (c is T b && b.enabled) return b;
-            return null;
-        }
-
         static void Set(RectTransform rt, int axis)
         {
-            var g = rt.gameObject;
-            var fit = Enabled<ContentSizeFitter>(g);
+            ContentSizeFitter fit = null;
+            HorizontalOrVerticalLayoutGroup lg = null;
+            foreach (var c in rt.gameObject.comps)
+                if (c is ContentSizeFitter f && f.enabled) fit = f;
+                else if (c is HorizontalOrVerticalLayoutGroup l && l.enabled) lg = l;
             var mode = fit is null ? ContentSizeFitter.FitMode.Unconstrained : axis == 0 ? fit.horizontalFit : fit.verticalFit;
             if (mode != ContentSizeFitter.FitMode.Unconstrained)
                 rt.SetSizeWithCurrentAnchors((RectTransform.Axis)axis, Sizes(rt, axis)[mode == ContentSizeFitter.FitMode.MinSize ? 0 : 1]);
-            if (Enabled<HorizontalOrVerticalLayoutGroup>(g) is HorizontalOrVerticalLayoutGroup lg) Arrange(lg, rt, axis);
+            if (lg is not null) Arrange(lg, rt, axis);
             foreach (var c in rt.children.ToArray())
                 if (c is RectTransform crt && c.gameObject.activeSelf) Set(crt, axis);
         }
@@ -83,7 +76,7 @@ namespace UnityEngine.UI
         {
             var kids = new List<RectTransform>();
             foreach (var c in rt.children)
-                if (c is RectTransform crt && c.gameObject.activeSelf && !(Enabled<LayoutElement>(c.gameObject) is LayoutElement e && e.ignoreLayout)) kids.Add(crt);
+                if (c is RectTransform crt && c.gameObject.activeSelf && !c.gameObject.comps.Any(e => e is LayoutElement le && le.enabled && le.ignoreLayout)) kids.Add(crt);
             return kids;
         }
 
@@ -100,8 +93,8 @@ namespace UnityEngine.UI
                 {
                     case LayoutElement e:
                         if (e.ignoreLayout) continue;
-                        p = e.layoutPriority;
-                        v = axis == 0 ? new[] { e.minWidth, e.preferredWidth, e.flexibleWidth } : new[] { e.minHeight, e.preferredHeight, e.flexibleHeight };
+                        p = 1;
+                        v = axis == 0 ? new[] { e.minWidth, e.preferredWidth, -1f } : new[] { e.minHeight, e.preferredHeight, -1f };
                         break;
                     case HorizontalOrVerticalLayoutGroup lg: v = Calc(lg, Kids(rt), axis); break;
                     case Text t: v = new[] { 0f, axis == 0 ? t.preferredWidth : t.preferredHeight, -1f }; break;

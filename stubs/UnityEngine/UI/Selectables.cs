@@ -12,12 +12,12 @@ namespace UnityEngine.UI
     public struct ColorBlock
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
-        public float colorMultiplier, fadeDuration;
+        public float colorMultiplier;
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
             normalColor = Color.white, highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
             pressedColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 1f), selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f, 1f),
-            disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f), colorMultiplier = 1f, fadeDuration = 0.1f,
+            disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f), colorMultiplier = 1f,
         };
     }
 
@@ -45,7 +45,6 @@ namespace UnityEngine.UI
             {
                 var g = t.gameObject.GetComponent<CanvasGroup>();
                 if (g != null && g.enabled && !g.interactable) return false;
-                if (g != null && g.enabled && g.ignoreParentGroups) break;
             }
             return true;
         }
@@ -70,11 +69,9 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable, IPointerClickHandler
     {
-        public enum ToggleTransition { None, Fade }
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
         public Graphic graphic;
-        public ToggleTransition toggleTransition = ToggleTransition.Fade;
         [SerializeField] bool m_IsOn;
         [SerializeField] ToggleGroup m_Group;
 
@@ -118,24 +115,14 @@ namespace UnityEngine.UI
                 if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
         }
         public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
-        public IEnumerable<Toggle> ActiveToggles() => m_Toggles.Where(t => t.isOn);
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            bool old = allowSwitchOff;
-            allowSwitchOff = true;
-            foreach (var t in m_Toggles.ToArray()) if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false);
-            allowSwitchOff = old;
-        }
     }
 
-    public class Slider : Selectable
+    public class Slider : Selectable, IDragHandler
     {
-        public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         [Serializable] public class SliderEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
         public RectTransform fillRect { get; set; }
         public RectTransform handleRect { get; set; }
-        public Direction direction { get; set; }
         public float minValue { get; set; }
         public float maxValue { get; set; } = 1f;
         public bool wholeNumbers { get; set; }
@@ -149,15 +136,22 @@ namespace UnityEngine.UI
             if (wholeNumbers) v = Mathf.Round(v);
             if (m_Value == v) return;
             m_Value = v;
+            if (handleRect != null) { handleRect.anchorMin = new Vector2(normalizedValue, 0f); handleRect.anchorMax = new Vector2(normalizedValue, 1f); }
             if (send) onValueChanged.Invoke(v);
+        }
+
+        // Pressing or dragging on the slider puts the value where the pointer is along the handle's area (left to right).
+        public override void OnPointerDown(PointerEventData eventData) { base.OnPointerDown(eventData); OnDrag(eventData); }
+        public void OnDrag(PointerEventData eventData)
+        {
+            var area = (handleRect ?? fillRect)?.parent as RectTransform;
+            if (area == null || area.rect.width <= 0f || !IsInteractable() || eventData.button != PointerEventData.InputButton.Left) return;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle(area, eventData.position, null, out var p);
+            normalizedValue = Mathf.Clamp01((p.x - area.rect.x) / area.rect.width);
         }
     }
 
-    public class Scrollbar : Selectable
-    {
-        public float value { get; set; }
-        public float size { get; set; } = 0.2f;
-    }
+    public class Scrollbar : Selectable { }
 
     public class ScrollRect : UIBehaviour
     {
@@ -203,11 +197,9 @@ namespace UnityEngine.UI
         protected internal class DropdownItem : MonoBehaviour, IPointerEnterHandler
         {
             [SerializeField] Text m_Text;
-            [SerializeField] Image m_Image;
             [SerializeField] RectTransform m_RectTransform;
             [SerializeField] Toggle m_Toggle;
             public Text text { get => m_Text; set => m_Text = value; }
-            public Image image { get => m_Image; set => m_Image = value; }
             public RectTransform rectTransform { get => m_RectTransform; set => m_RectTransform = value; }
             public Toggle toggle { get => m_Toggle; set => m_Toggle = value; }
             public virtual void OnPointerEnter(PointerEventData eventData) => EventSystem.Select(gameObject);
@@ -218,10 +210,7 @@ namespace UnityEngine.UI
         {
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
-            public OptionData(Sprite image) { this.image = image; }
-            public OptionData(string text, Sprite image) { this.text = text; this.image = image; }
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         [Serializable] public class OptionDataList { public List<OptionData> options { get; set; } = new List<OptionData>(); }
@@ -235,9 +224,7 @@ namespace UnityEngine.UI
 
         public RectTransform template { get; set; }
         public Text captionText { get; set; }
-        public Image captionImage { get; set; }
         public Text itemText { get; set; }
-        public Image itemImage { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
         public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
         public int value { get => m_Value; set => Set(value, true); }
@@ -252,8 +239,6 @@ namespace UnityEngine.UI
         }
 
         public void AddOptions(List<string> options) { this.options.AddRange(options.Select(s => new OptionData(s))); RefreshShownValue(); }
-        public void AddOptions(List<OptionData> options) { this.options.AddRange(options); RefreshShownValue(); }
-        public void ClearOptions() { options.Clear(); m_Value = 0; RefreshShownValue(); }
 
         protected override void Awake() { if (template != null) template.gameObject.SetActive(false); }
         protected override void Start() => RefreshShownValue();
@@ -264,7 +249,6 @@ namespace UnityEngine.UI
         {
             var data = options.Count > 0 ? options[Mathf.Clamp(m_Value, 0, options.Count - 1)] : null;
             if (captionText != null) captionText.text = data?.text ?? "";
-            if (captionImage != null) { captionImage.sprite = data?.image; captionImage.enabled = captionImage.sprite != null; }
         }
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
@@ -293,7 +277,6 @@ namespace UnityEngine.UI
                 item.rectTransform.anchoredPosition = new Vector2(pos.x, pos.y - h * i);
                 if (item.toggle != null) item.toggle.isOn = false;
                 if (item.text != null) item.text.text = data.text;
-                if (item.image != null) { item.image.sprite = data.image; item.image.enabled = data.image != null; }
                 m_Items.Add(item);
                 if (item.toggle == null) continue;
                 item.toggle.isOn = m_Value == i;
@@ -326,7 +309,6 @@ namespace UnityEngine.UI
             }
             var item = toggle.GetComponent<DropdownItem>() ?? toggle.gameObject.AddComponent<DropdownItem>();
             item.text = itemText;
-            item.image = itemImage;
             item.toggle = toggle;
             item.rectTransform = (RectTransform)toggle.transform;
             return validTemplate = true;
@@ -352,27 +334,25 @@ namespace UnityEngine.UI
 
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
         public LineType lineType { get; set; }
         public bool multiLine => lineType != LineType.SingleLine;
-        public bool readOnly { get; set; }
         public int caretPosition { get; set; }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public bool isFocused => m_Focused;
-        public string text { get => m_Text; set => Set(value, true); }
-        public void SetTextWithoutNotify(string input) => Set(input, false);
-
-        void Set(string v, bool send)
+        public string text
         {
-            v = v ?? "";
-            if (!multiLine) v = v.Replace("\n", "").Replace("\r", "");
-            if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
-            if (m_Text == v) return;
-            m_Text = v;
-            caretPosition = Mathf.Min(caretPosition, v.Length);
-            UpdateLabel();
-            if (send) onValueChanged.Invoke(v);
+            get => m_Text;
+            set
+            {
+                var v = value ?? "";
+                if (!multiLine) v = v.Replace("\n", "").Replace("\r", "");
+                if (m_Text == v) return;
+                m_Text = v;
+                caretPosition = Mathf.Min(caretPosition, v.Length);
+                UpdateLabel();
+                onValueChanged.Invoke(v);
+            }
         }
 
         void UpdateLabel()
@@ -396,13 +376,12 @@ namespace UnityEngine.UI
             onEndEdit.Invoke(m_Text);
         }
         public void MoveTextEnd(bool shift) => caretPosition = m_Text.Length;
-        public void MoveTextStart(bool shift) => caretPosition = 0;
 
         public override void OnSelect(BaseEventData eventData) => ActivateInputField();
         public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
         public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
 
-        bool IEditable.Focused => m_Focused && IsActive() && !readOnly;
+        bool IEditable.Focused => m_Focused && IsActive();
         void IEditable.TypeChar(char c) { int at = Mathf.Min(caretPosition, m_Text.Length); text = m_Text.Insert(at, c.ToString()); caretPosition = at + 1; }
         void IEditable.Submit() { if (lineType == LineType.MultiLineNewline) ((IEditable)this).TypeChar('\n'); else DeactivateInputField(); }
     }
