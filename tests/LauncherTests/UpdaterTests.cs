@@ -230,6 +230,45 @@ namespace LauncherTests
             Assert.InRange(DateTime.UtcNow - new DateTime(ticks, DateTimeKind.Utc), TimeSpan.Zero, TimeSpan.FromMinutes(1));
         }
 
+        // ---------- offline: the copies bundled with the launcher ----------
+
+        [Fact]
+        public void OfflineInstallPutsTheBundledBepInExAndModsInTheGame()
+        {
+            Updater.InstallBundled(game, (what, progress) => { });
+            Assert.True(Updater.BepInExInstalled(game));
+            Assert.True(Updater.ModsEnabled(game));
+            Assert.Equal("0.6.3", Updater.BundledModVersion(KnownMods.Find("QualityOfLife")));
+            Assert.Equal("0.2.2", Updater.BundledModVersion(KnownMods.Find("MoreGamemodes")));
+            foreach (ModEntry mod in KnownMods.All)
+                Assert.Equal(Updater.BundledModVersion(mod), Updater.InstalledModVersion(game, mod));
+        }
+
+        [Fact]
+        public void TheGameStartedFromTheBundledInstallLoadsBothPlugins()
+        {
+            string built = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../build/game"));
+            foreach (string f in Directory.GetFiles(built, "*", SearchOption.AllDirectories))
+            {
+                string to = Path.Combine(game, f.Substring(built.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to, true);
+            }
+            Updater.InstallBundled(game, (what, progress) => { });
+            // As LaunchGame falls back to it: the exe itself, with no player input.
+            var start = new System.Diagnostics.ProcessStartInfo(Path.Combine(game, "MINDNIGHT.exe"))
+                { WorkingDirectory = game, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = System.Diagnostics.Process.Start(start))
+            {
+                p.StandardInput.Close();
+                p.StandardOutput.ReadToEnd();
+                Assert.True(p.WaitForExit(60000));
+            }
+            string log = File.ReadAllText(Path.Combine(game, "BepInEx", "LogOutput.log"));
+            Assert.Contains("Quality Of Life 0.6.3 by Jalnodor loaded.", log);
+            Assert.Contains("More Gamemodes 0.2.2 by Jalnodor loaded.", log);
+        }
+
         // ---------- the rules the jobs rest on ----------
 
         [Fact]
