@@ -48,7 +48,7 @@ internal static class Player
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
-            if (line == "quit") return 0;
+            if (line == "quit") { EngineHost.Quit(); return 0; }
             try { Command(line); }
             catch (Exception e) { Console.WriteLine("error: " + (e.InnerException ?? e).Message); }
             for (int i = 0; i < 3; i++) EngineHost.Frame();
@@ -56,6 +56,7 @@ internal static class Player
         }
         EngineHost.Run(2f);
         PrintSent();
+        EngineHost.Quit();
         return 0;
     }
 

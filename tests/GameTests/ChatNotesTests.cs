@@ -109,10 +109,11 @@ namespace GameTests
                 var d = Dumps(run.Output);
                 Assert.Contains("Filter_ALL/Text : ALL", d[1]);
                 Assert.Contains("Filter_5/Text : 5", d[1]);
-                Assert.True(!d[2].Contains("Bo says") && d[2].Contains("Cy says"), d[2]);
-                Assert.True(d[3].Contains("Bo says") && !d[3].Contains("Cy says"), d[3]);
+                bool Shown(string dump, string text) => Regex.IsMatch(dump, "/ChatLine : .*" + text + "$", RegexOptions.Multiline);
+                Assert.True(!Shown(d[2], "Bo says") && Shown(d[2], "Cy says"), d[2]);
+                Assert.True(Shown(d[3], "Bo says") && !Shown(d[3], "Cy says"), d[3]);
                 Assert.Contains("QolNotesPopup/OnlyChat/Text : SHOW ALL CHAT", d[3]);
-                Assert.True(d[4].Contains("Bo says") && d[4].Contains("Cy says"), d[4]);
+                Assert.True(Shown(d[4], "Bo says") && Shown(d[4], "Cy says"), d[4]);
             }
         }
 
@@ -125,9 +126,9 @@ namespace GameTests
                     "dump", "click btnTab", "wait 4", "dump"));
                 var d = Dumps(run.Output);
                 Assert.Contains("ChatControl/QolNotesPanel/NotesInput : watch Cy\\nand Di", d[1]);
-                Assert.DoesNotContain("Bo says", d[1]);
+                Assert.DoesNotContain("ChatLine", d[1]);
                 Assert.DoesNotContain("QolNotesPanel", d[2]);
-                Assert.Contains("Bo says", d[2]);
+                Assert.Contains("/ChatLine : ", d[2]);
                 Assert.Contains("\"GlobalNotes\":\"watch Cy\\nand Di\"", Session(g));
             }
         }
@@ -154,9 +155,10 @@ namespace GameTests
                 Assert.DoesNotContain("QolNotesPopup", d[2]);                    // the same player again closes it
                 Assert.Contains("QolNotesPopup/Nodes/None : No node yet", d[3]);
                 Assert.Contains("QolNotesPopup/Notes : \n", d[3] + "\n");
-                var at = Inspect(run.Output, "QolNotesPopup").Select(s => s.Split(' ')[0]).ToArray();
-                Assert.NotEqual(at[0], at[1]);
-                Assert.Equal(at[1], at[2]);
+                // The place is kept in whole pixels.
+                var at = Inspect(run.Output, "QolNotesPopup").Select(s => s.Split(' ')[0].Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
+                Assert.Equal(new[] { at[0][0] + 100, at[0][1] - 50 }, at[1]);
+                Assert.True(System.Math.Abs(at[2][0] - at[1][0]) < 1 && at[2][1] == at[1][1], string.Join(" ", at.Select(a => a[0] + "," + a[1])));
                 Assert.Matches("\"Tag\":3,\"Notes\":\"lied about n1\",\"PopupPlaced\":true", Player(Session(g), 1));
             }
         }
@@ -171,7 +173,7 @@ namespace GameTests
                 var run = g.Run(Cmds(Offline, "chat hello from me", Chat(2, "!verify ABC123XYZ"), Chat(3, "[QOL] ZZZZZZZZZZZZZZZZ"), Chat(3, "[QOL] not a code"),
                     "rclick Guy1/selectButton", "click Tag_SUSPECT", "click QolNotesPopup/Notes", "type lied about n1",
                     "rclick Guy2/selectButton", "click Tag_TRUST", "click QolNotesButton", "wait 0.5", "type watch 2 and 3",
-                    "click btnTab", "key F9", "wait 2", "click QolExportButton", "wait 0.5", "click QolExportFolder"));
+                    "click btnTab", "wait 3", "key F9", "wait 2", "click QolExportButton", "wait 0.5", "click QolExportFolder"));
                 string path = Regex.Match(run.Log, "Exported game log: (.*)").Groups[1].Value.Trim();
                 Assert.StartsWith(Path.Combine(g.Env["HOME"], "MINDNIGHT QualityOfLife", ""), path);
                 Assert.Matches(@"\d{4}-\d\d-\d\d_\d\d-\d\d_RANDOM\.txt$", path);

@@ -64,6 +64,13 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);
 
+        // The player quits: every live behaviour gets OnApplicationQuit, then Application.quitting is raised.
+        public static void Quit()
+        {
+            foreach (var b in behaviours.ToArray()) if (Live(b)) Send(b, Msg.OnApplicationQuit);
+            Application.Quit();
+        }
+
         // A pointer press and click at the object's centre, as the event system sends them. Another button than
         // the left one is seen pressed for a frame first (GetMouseButtonDown), as the click comes on the release.
         public static bool Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
@@ -154,7 +161,7 @@ namespace UnityEngine
             var type = b.GetType();
             if (!messages.TryGetValue(type, out var ms))
             {
-                ms = new MethodInfo[7];
+                ms = new MethodInfo[8];
                 for (int i = 0; i < ms.Length; i++)
                     for (var t = type; ms[i] == null && t != typeof(MonoBehaviour); t = t.BaseType)
                         ms[i] = t.GetMethod(((Msg)i).ToString(), BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, System.Type.EmptyTypes, null);
@@ -237,7 +244,7 @@ namespace UnityEngine
         }
     }
 
-    internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy }
+    internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit }
 
     // What Type() needs from InputField and TMP_InputField.
     internal interface IEditable
