@@ -90,7 +90,7 @@ namespace Mindnight
             var buttons = Rect("Buttons", menu.transform, 0, -60, 420, 400);
             UButton MenuButton(string name, string label, float y) { var b = Btn(buttons, name, label, 0, y, 400, 70, null); b.gameObject.AddComponent<ButtonOptionalFill>(); return b; }
             menu.btnPlay = MenuButton("btnPlay", "PLAY", 120);
-            menu.btnOptions = MenuButton("btnOptions", "OPTIONS", 30);
+            menu.btnOptions = MenuButton("btnOptions", null, 30);   // the gear icon, no label
             Img(menu.btnOptions.transform, "Icon", Assets.White, -160, 0, 36, 36);
             menu.btnHowToPlay = MenuButton("btnHowToPlay", "HOW TO PLAY", -60);
 
