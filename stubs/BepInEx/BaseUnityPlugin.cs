@@ -35,7 +35,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -43,10 +42,7 @@ namespace BepInEx
         {
             var metadata = GetType().GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException("Can't create an instance of " + GetType().FullName + " because it inherits from BaseUnityPlugin and the BepInPlugin attribute is missing.");
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
-                info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
-            info.Instance = this;
-            Info = info;
+            if (Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info)) info.Instance = this;
             Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }

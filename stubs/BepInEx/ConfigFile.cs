@@ -16,7 +16,6 @@ namespace BepInEx.Configuration
         readonly Dictionary<ConfigDefinition, ConfigEntryBase> entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
         // Keys read from the file that no Bind claimed yet: kept and written back.
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
@@ -42,7 +41,7 @@ namespace BepInEx.Configuration
                 entry.SetSerializedValue(saved);
                 OrphanedEntries.Remove(definition);
             }
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -88,10 +87,7 @@ namespace BepInEx.Configuration
             }
         }
 
-        internal void OnSettingChanged()
-        {
-            if (SaveOnConfigSet) Save();
-        }
+        internal void OnSettingChanged() => Save();
     }
 
     public sealed class ConfigDefinition : IEquatable<ConfigDefinition>

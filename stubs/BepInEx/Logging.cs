@@ -6,7 +6,7 @@ using System.Text;
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Message = 8, Info = 16 }
 
     public class ManualLogSource
     {
@@ -24,7 +24,6 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data)
         {
-            if (level == LogLevel.Debug) return; // BepInEx's default config shows and saves no Debug lines
             string line = $"[{level,-7}:{SourceName,10}] {data}";
             lock (gate)
             {
@@ -33,11 +32,9 @@ namespace BepInEx.Logging
             }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

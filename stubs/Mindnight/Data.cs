@@ -36,8 +36,7 @@ namespace Mindnight
         public int[] KnownHackers = new int[0];
         public int HackersAmount;
         public int PlayerNumber;
-        public int[] MissionInfo = new int[0], MissionMinhacks = new int[0];
-        public bool Started;
+        public int[] MissionInfo = new int[0];
         public float lastChatSend = -10f;
         // Players announced before the PLAY scene is up; PlayManager spawns them when it starts.
         public readonly List<SpawnPlayerPacket> Spawns = new List<SpawnPlayerPacket>();
@@ -50,13 +49,12 @@ namespace Mindnight
             FirstPlayer = p.FirstPlayer; Map = p.Map; MatchType = p.MatchType;
             LocalGuyRole = p.GuyRole; Hacker = p.Hacker; KnownHackers = p.Hackers ?? new int[0];
             HackersAmount = p.HackersAmount; PlayerNumber = p.PlayerNumber;
-            MissionInfo = p.MissionInfo ?? new int[0]; MissionMinhacks = p.MissionMinhacks ?? new int[0];
+            MissionInfo = p.MissionInfo ?? new int[0];
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnGameStart(GameStartPacket packet)
         {
-            Started = true;
             PlayManager.Instance?.OnGameStarted();
         }
 

@@ -199,11 +199,9 @@ namespace Mindnight
 
     public static class DiscordController
     {
-        // The line Discord's rich presence would show.
-        public static string Presence { get; private set; } = "In the menus";
-
+        // Discord's rich presence is not shown here.
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void SetPlaying(Map map, MatchType matchType) => Presence = "Playing a " + matchType + " game (" + map + ")";
+        public static void SetPlaying(Map map, MatchType matchType) { }
     }
 
     public class SoundSettings
@@ -246,19 +244,15 @@ namespace Mindnight
 
     public static class CursorUtil
     {
-        public static bool Highlighted { get; private set; }
-        public static void SetCursorHighlight() => Highlighted = true;
-        public static void SetCursorNormal() => Highlighted = false;
+        // No cursor is drawn.
+        public static void SetCursorHighlight() { }
+        public static void SetCursorNormal() { }
     }
 
     // A chat line that carries an account verification code ("!verify CODE"); logs leave it out.
     public class VerifyToken
     {
-        public string Code;
         public static VerifyToken TryParse(string message)
-        {
-            var m = Regex.Match(message ?? "", @"^\s*!verify\s+([A-Za-z0-9]{6,})\s*$");
-            return m.Success ? new VerifyToken { Code = m.Groups[1].Value } : null;
-        }
+            => Regex.IsMatch(message ?? "", @"^\s*!verify\s+[A-Za-z0-9]{6,}\s*$") ? new VerifyToken() : null;
     }
 }

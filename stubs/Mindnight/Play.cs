@@ -310,8 +310,8 @@ namespace Mindnight
     public class GuyAnimation : MonoBehaviour
     {
         public Image ShadowImage;
-        public string Current = "idle";
-        public void Play(string animationName) => Current = animationName;
+        // Nothing is animated.
+        public void Play(string animationName) { }
     }
 
     public class ChatBubble : MonoBehaviour
@@ -336,7 +336,7 @@ namespace Mindnight
 
     public class TopDashboard : MonoBehaviour
     {
-        public RectTransform left, right;
+        public RectTransform right;
         public Text txtState;
         public void ShowStartGameState() => Show("THE GAME HAS STARTED");
         internal void Show(string state) => txtState.text = state;
@@ -510,11 +510,7 @@ namespace Mindnight.UI
     public class ButtonFill : MonoBehaviour
     {
         public Image imageButton;
-        public bool interactable
-        {
-            get => GetComponent<UnityEngine.UI.Button>().interactable;
-            set => GetComponent<UnityEngine.UI.Button>().interactable = value;
-        }
+        public bool interactable { set => GetComponent<UnityEngine.UI.Button>().interactable = value; }
     }
 }
 

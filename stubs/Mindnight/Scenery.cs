@@ -23,13 +23,13 @@ namespace Mindnight
 {
     internal static class Assets
     {
-        internal static Sprite White, ChatBackground, Hammer, ButtonNormal, ButtonHover, AgentLogo, HackerLogo, AdminIcon, ScriptieIcon, VoteFor, VoteAgainst;
+        internal static Sprite White, ChatBackground, ButtonNormal, ButtonHover, AgentLogo, HackerLogo, AdminIcon, ScriptieIcon, VoteFor, VoteAgainst;
         internal static Font Font;
         internal static TMP_FontAsset TmpFont;
 
         internal static void Create()
         {
-            White = Blank("whitepixel", 4); ChatBackground = Blank("chatbackground", 16); Hammer = Blank("emoji_hammer", 16);
+            White = Blank("whitepixel", 4); ChatBackground = Blank("chatbackground", 16); Blank("emoji_hammer", 16);
             ButtonNormal = Blank("button_normal", 16); ButtonHover = Blank("button_hover", 16);
             AgentLogo = Blank("logo_agent", 28); HackerLogo = Blank("logo_hacker", 28);
             AdminIcon = Blank("icon_admin", 28); ScriptieIcon = Blank("icon_scriptie", 28);
@@ -198,7 +198,7 @@ namespace Mindnight
             pm.ui = ui;
             var top = Rect("TopDashboard", ui.transform, 0, 500, 1920, 80);
             ui.topDashboard = top.gameObject.AddComponent<TopDashboard>();
-            ui.topDashboard.left = Rect("left", top, -720, 0, 400, 80);
+            Rect("left", top, -720, 0, 400, 80);
             ui.topDashboard.right = Rect("right", top, 720, 0, 400, 80);
             ui.topDashboard.txtState = Label(top, "txtState", "WAITING FOR THE PLAYERS", 0, 0, 1000, 70, 32);
 
@@ -395,7 +395,7 @@ namespace Mindnight
             var item = Rect("Item", content, 0, 0, w, 36);
             var toggle = item.gameObject.AddComponent<Toggle>();
             toggle.targetGraphic = Img(item, "Item Background", Assets.White, 0, 0, w, 36);
-            toggle.graphic = Img(item, "Item Checkmark", Assets.White, -w / 2f + 20f, 0, 20, 20);
+            Img(item, "Item Checkmark", Assets.White, -w / 2f + 20f, 0, 20, 20);
             toggle.isOn = true;
             drp.itemText = Label(item, "Item Label", "", 20, 0, w - 60, 32, 22);
             scroll.viewport = viewport;

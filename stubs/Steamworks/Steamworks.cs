@@ -22,7 +22,6 @@ namespace Steamworks
 
     public struct GetAuthSessionTicketResponse_t
     {
-        public HAuthTicket m_hAuthTicket;
         public EResult m_eResult;
     }
 
@@ -67,7 +66,7 @@ namespace Steamworks
             var bytes = Encoding.UTF8.GetBytes($"ticket:{GetSteamID().m_SteamID}:{ticket.m_HAuthTicket}");
             pcbTicket = (uint)Math.Min(bytes.Length, Math.Min(cbMaxTicket, pTicket.Length));
             Array.Copy(bytes, pTicket, pcbTicket);
-            SteamAPI.Post(new GetAuthSessionTicketResponse_t { m_hAuthTicket = ticket, m_eResult = EResult.k_EResultOK });
+            SteamAPI.Post(new GetAuthSessionTicketResponse_t { m_eResult = EResult.k_EResultOK });
             return ticket;
         }
     }

@@ -64,11 +64,10 @@ namespace UnityEngine
 
         public static void PressKey(KeyCode key) => Input.pending.Add(key);
 
-        // The player quits: every live behaviour gets OnApplicationQuit, then Application.quitting is raised.
+        // The player quits: every live behaviour gets OnApplicationQuit.
         public static void Quit()
         {
             foreach (var b in behaviours.ToArray()) if (Live(b)) Send(b, Msg.OnApplicationQuit);
-            Application.Quit();
         }
 
         // A pointer press and click at the object's centre, as the event system sends them. Another button than
@@ -88,7 +87,7 @@ namespace UnityEngine
             if (go.transform is RectTransform rt) Input.mousePosition = rt.TransformPoint(rt.rect.center);
             Input.pending.Add(KeyCode.Mouse0 + (int)button);
             if (button != PointerEventData.InputButton.Left && !inFrame) Frame();
-            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, pressPosition = Input.mousePosition, clickCount = clickCount, pointerPress = target, button = button };
+            var data = new PointerEventData(EventSystem.current) { position = Input.mousePosition, clickCount = clickCount, button = button };
             if (ExecuteEvents.GetEventHandler<ISelectHandler>(go) != EventSystem.selected) EventSystem.Select(null);
             var down = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
             if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerUpHandler);
@@ -102,7 +101,7 @@ namespace UnityEngine
             var target = go != null && go.activeInHierarchy ? ExecuteEvents.GetEventHandler<IDragHandler>(go) : null;
             if (target == null) return false;
             Vector2 start = go.transform is RectTransform rt ? (Vector2)rt.TransformPoint(rt.rect.center) : (Vector2)Input.mousePosition;
-            var data = new PointerEventData(EventSystem.current) { position = start, pressPosition = start, pointerPress = target };
+            var data = new PointerEventData(EventSystem.current) { position = start };
             Input.mousePosition = start;
             Input.pending.Add(KeyCode.Mouse0);
             ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
@@ -110,7 +109,6 @@ namespace UnityEngine
             for (int i = 1; i <= 4; i++)
             {
                 Frame();
-                data.delta = by / 4f;
                 Input.mousePosition = data.position = start + by * (i / 4f);
                 ExecuteEvents.Execute(target, data, ExecuteEvents.dragHandler);
             }
@@ -143,8 +141,7 @@ namespace UnityEngine
                 foreach (var r in s.roots.ToArray())
                     foreach (var g in r.gameObject.Walk(false))
                     {
-                        string text = g.GetComponent<InputField>()?.text ?? g.GetComponent<TMPro.TMP_InputField>()?.text
-                            ?? g.GetComponent<Text>()?.text ?? g.GetComponent<TMPro.TMP_Text>()?.text;
+                        string text = g.GetComponent<InputField>()?.text ?? g.GetComponent<Text>()?.text ?? g.GetComponent<TMPro.TMP_Text>()?.text;
                         // An image shows its sprite's name, so a dump tells icons apart.
                         string sprite = text == null && g.GetComponent<Image>() is Image img && img.enabled && img.sprite != null ? " [" + img.sprite.name + "]" : "";
                         lines.Add(text == null ? g.transform.Path + sprite : g.transform.Path + " : " + text.Replace("\r", "").Replace("\n", "\\n"));
@@ -246,7 +243,7 @@ namespace UnityEngine
 
     internal enum Msg { Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, OnApplicationQuit }
 
-    // What Type() needs from InputField and TMP_InputField.
+    // What Type() needs from InputField.
     internal interface IEditable
     {
         bool Focused { get; }
@@ -296,13 +293,6 @@ namespace UnityEngine
         public override bool keepWaiting => !m_Predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         volatile bool m_Done;
@@ -314,7 +304,6 @@ namespace UnityEngine
     {
         public static float time => (float)EngineHost.now;
         public static float unscaledTime => (float)EngineHost.now;
-        public static float realtimeSinceStartup => (float)EngineHost.now;
         public static float deltaTime => EngineHost.frames > 0 ? EngineHost.FrameTime : 0f;
         public static float unscaledDeltaTime => deltaTime;
         public static int frameCount => EngineHost.frames;
@@ -356,18 +345,16 @@ namespace UnityEngine
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
 
-    public enum RuntimePlatform { OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13 }
+    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13 }
 
     public static class Application
     {
-        public static event Action quitting;
-
         public static RuntimePlatform platform =>
             Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         // Nothing is opened here: the request is only logged.
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
-        // Nothing stops here: the host may listen to quitting.
-        public static void Quit() => quitting?.Invoke();
+        // Nothing stops here: the host ends the run.
+        public static void Quit() { }
     }
 
     public static class Debug

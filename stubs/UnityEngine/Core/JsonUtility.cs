@@ -14,15 +14,10 @@ namespace UnityEngine
         static readonly JsonSerializerSettings settings = new JsonSerializerSettings
         {
             ContractResolver = new UnityFields(),
-            ObjectCreationHandling = ObjectCreationHandling.Replace,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
         };
 
         public static string ToJson(object obj) => obj == null ? "" : JsonConvert.SerializeObject(obj, settings);
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type) =>
-            string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject(json, type, settings);
-        public static void FromJsonOverwrite(string json, object objectToOverwrite) => JsonConvert.PopulateObject(json, objectToOverwrite, settings);
 
         // Public and [SerializeField] instance fields, no properties; null strings and lists are written empty.
         sealed class UnityFields : DefaultContractResolver
@@ -40,7 +35,7 @@ namespace UnityEngine
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var p = base.CreateProperty(member, memberSerialization);
-                p.Readable = p.Writable = true;
+                p.Readable = true;
                 p.ValueProvider = new EmptyForNull(p.ValueProvider, ((FieldInfo)member).FieldType);
                 return p;
             }

@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace UnityEngine
@@ -34,7 +33,6 @@ namespace UnityEngine
             catch (Exception e) { Debug.LogException(e); }
             finally { building = null; }
             d.isLoaded = true;
-            SceneManager.Loaded(new Scene(d), mode);
         }
 
         internal static void Unload(SceneData d)
@@ -55,7 +53,6 @@ namespace UnityEngine.SceneManagement
     {
         readonly SceneData d;
         internal Scene(SceneData d) { this.d = d; }
-        public string name => d?.name;
         public bool isLoaded => d != null && d.isLoaded;
         public bool IsValid() => d != null;
     }
@@ -63,19 +60,9 @@ namespace UnityEngine.SceneManagement
     // Loads asked for during a frame happen at its end, as in Unity; outside a frame (host code) at once.
     public static class SceneManager
     {
-        public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
-        internal static void Loaded(Scene s, LoadSceneMode m) => sceneLoaded?.Invoke(s, m);
-
-        public static Scene GetActiveScene() => new Scene(SceneData.active);
         public static Scene GetSceneByName(string name) => new Scene(SceneData.loaded.FirstOrDefault(s => s.name == name));
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(() => SceneData.Load(sceneName, mode));
-        public static AsyncOperation UnloadSceneAsync(string sceneName)
-        {
-            var op = new AsyncOperation();
-            Queue(() => { var d = SceneData.loaded.FirstOrDefault(s => s.name == sceneName); if (d != null) SceneData.Unload(d); op.Complete(); });
-            return op;
-        }
         static void Queue(Action load) { if (EngineHost.inFrame) EngineHost.endOfFrame.Add(load); else load(); }
     }
 }

@@ -13,12 +13,11 @@ namespace UnityEngine
         internal Vector3 m_LocalPosition;
         internal Vector3 m_LocalScale = Vector3.one;
 
-        public Transform parent { get => m_Parent; set => SetParent(value); }
+        public Transform parent => m_Parent;
         public Transform root { get { var t = this; while (t.m_Parent is not null) t = t.m_Parent; return t; } }
         internal List<Transform> Siblings => m_Parent is not null ? m_Parent.children : root.gameObject.m_Scene.roots;
         internal string Path => m_Parent is null ? gameObject.name : m_Parent.Path + "/" + gameObject.name;
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, m_Parent)) return;

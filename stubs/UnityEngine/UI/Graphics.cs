@@ -17,7 +17,7 @@ namespace UnityEngine.UI
 
     public class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced, Tiled }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
@@ -29,8 +29,6 @@ namespace UnityEngine.UI
             if (type == Type.Sliced || type == Type.Tiled) return (axis == 0 ? sprite.border.x + sprite.border.z : sprite.border.y + sprite.border.w) * scale;
             return sprite.rect.size[axis] * scale;
         }
-        public float preferredWidth => Preferred(0);
-        public float preferredHeight => Preferred(1);
     }
 
     public class Text : MaskableGraphic
@@ -52,13 +50,13 @@ namespace UnityEngine.UI
         public TextGenerator cachedTextGeneratorForLayout => cachedTextGenerator;
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            font = font, fontSize = fontSize, richText = supportRichText, scaleFactor = pixelsPerUnit,
+            fontSize = fontSize, richText = supportRichText, scaleFactor = pixelsPerUnit,
         };
     }
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -87,12 +85,10 @@ namespace UnityEngine.UI
 
     public class GraphicRaycaster : UIBehaviour { }
     public class RectMask2D : UIBehaviour { }
-    public class Mask : UIBehaviour { }
     public abstract class BaseMeshEffect : UIBehaviour { }
     public class Shadow : BaseMeshEffect
     {
         public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
         public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
     }
-    public class Outline : Shadow { }
 }

@@ -9,7 +9,6 @@ namespace UnityEngine.UI
     {
         public virtual bool ignoreLayout { get; set; }
         public virtual float minWidth { get; set; } = -1f;
-        public virtual float minHeight { get; set; } = -1f;
         public virtual float preferredWidth { get; set; } = -1f;
         public virtual float preferredHeight { get; set; } = -1f;
     }
@@ -94,7 +93,7 @@ namespace UnityEngine.UI
                     case LayoutElement e:
                         if (e.ignoreLayout) continue;
                         p = 1;
-                        v = axis == 0 ? new[] { e.minWidth, e.preferredWidth, -1f } : new[] { e.minHeight, e.preferredHeight, -1f };
+                        v = axis == 0 ? new[] { e.minWidth, e.preferredWidth, -1f } : new[] { -1f, e.preferredHeight, -1f };
                         break;
                     case HorizontalOrVerticalLayoutGroup lg: v = Calc(lg, Kids(rt), axis); break;
                     case Text t: v = new[] { 0f, axis == 0 ? t.preferredWidth : t.preferredHeight, -1f }; break;

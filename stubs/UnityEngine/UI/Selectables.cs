@@ -29,13 +29,12 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint, SpriteSwap }
         public bool interactable { get; set; } = true;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public SpriteState spriteState { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
 
         // Interactable, and no CanvasGroup above says otherwise.
         public virtual bool IsInteractable()
@@ -71,50 +70,14 @@ namespace UnityEngine.UI
     {
         [Serializable] public class ToggleEvent : UnityEvent<bool> { }
         public ToggleEvent onValueChanged = new ToggleEvent();
-        public Graphic graphic;
         [SerializeField] bool m_IsOn;
-        [SerializeField] ToggleGroup m_Group;
 
-        public ToggleGroup group
-        {
-            get => m_Group;
-            set { m_Group?.UnregisterToggle(this); m_Group = value; if (value != null && IsActive()) value.RegisterToggle(this); }
-        }
-        public bool isOn { get => m_IsOn; set => Set(value, true); }
-        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+        public bool isOn { get => m_IsOn; set { if (m_IsOn == value) return; m_IsOn = value; onValueChanged.Invoke(value); } }
 
-        void Set(bool value, bool send)
-        {
-            if (m_IsOn == value) return;
-            m_IsOn = value;
-            if (m_Group != null && m_Group.isActiveAndEnabled && IsActive() && (m_IsOn || !m_Group.AnyTogglesOn() && !m_Group.allowSwitchOff))
-            {
-                m_IsOn = true;
-                m_Group.NotifyToggleOn(this, send);
-            }
-            if (send) onValueChanged.Invoke(m_IsOn);
-        }
-
-        protected override void OnEnable() { m_Group?.RegisterToggle(this); }
-        protected override void OnDisable() { m_Group?.UnregisterToggle(this); }
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) isOn = !isOn;
         }
-    }
-
-    public class ToggleGroup : UIBehaviour
-    {
-        [NonSerialized] readonly List<Toggle> m_Toggles = new List<Toggle>();
-        public bool allowSwitchOff { get; set; }
-        public void RegisterToggle(Toggle toggle) { if (!m_Toggles.Contains(toggle)) m_Toggles.Add(toggle); }
-        public void UnregisterToggle(Toggle toggle) => m_Toggles.Remove(toggle);
-        public void NotifyToggleOn(Toggle toggle, bool sendCallback = true)
-        {
-            foreach (var t in m_Toggles.ToArray())
-                if (t != toggle) { if (sendCallback) t.isOn = false; else t.SetIsOnWithoutNotify(false); }
-        }
-        public bool AnyTogglesOn() => m_Toggles.Any(t => t.isOn);
     }
 
     public class Slider : Selectable, IDragHandler
@@ -162,23 +125,13 @@ namespace UnityEngine.UI
         public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar horizontalScrollbar { get; set; }
         public Scrollbar verticalScrollbar { get; set; }
-        public float horizontalNormalizedPosition { get => GetNormalized(0); set => SetNormalized(value, 0); }
-        public float verticalNormalizedPosition { get => GetNormalized(1); set => SetNormalized(value, 1); }
+        public float horizontalNormalizedPosition { set => SetNormalized(value, 0); }
+        public float verticalNormalizedPosition { set => SetNormalized(value, 1); }
 
         // Content bounds in the viewport's space (content is assumed a direct, unscaled child of the viewport).
         Rect View => (viewport != null ? viewport : (RectTransform)transform).rect;
         Rect Content { get { var r = content.rect; var p = (Vector2)content.localPosition; return new Rect(r.position + p, r.size); } }
-
-        float GetNormalized(int axis)
-        {
-            if (content == null) return 0f;
-            Rect v = View, c = Content;
-            float hidden = c.size[axis] - v.size[axis];
-            if (hidden <= 0f) return v.min[axis] > c.min[axis] ? 1f : 0f;
-            return (v.min[axis] - c.min[axis]) / hidden;
-        }
 
         void SetNormalized(float value, int axis)
         {
@@ -226,7 +179,7 @@ namespace UnityEngine.UI
         public Text captionText { get; set; }
         public Text itemText { get; set; }
         public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
-        public List<OptionData> options { get => m_Options.options; set { m_Options.options = value; RefreshShownValue(); } }
+        public List<OptionData> options => m_Options.options;
         public int value { get => m_Value; set => Set(value, true); }
         public void SetValueWithoutNotify(int input) => Set(input, false);
 
@@ -326,7 +279,7 @@ namespace UnityEngine.UI
 
     public class InputField : Selectable, IPointerClickHandler, IEditable
     {
-        public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
+        public enum LineType { SingleLine, MultiLineNewline }
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
         [SerializeField] string m_Text = "";
