@@ -13,7 +13,7 @@ namespace MindnightModsLauncher
     // Everything the launcher does to the feed, the game folder and itself.
     static class Updater
     {
-        const string Off = ".off"; // an unticked mod's DLL: BepInEx only loads *.dll
+        const string Off = ".disabled"; // an unticked mod's DLL, as the in-game mods panel names it: BepInEx only loads *.dll
 
         // The running launcher; tests point it elsewhere.
         internal static string ExePath = Assembly.GetExecutingAssembly().Location;
@@ -113,7 +113,7 @@ namespace MindnightModsLauncher
 
         public static void ClearUninstalled() { LauncherSettings.Remove("Uninstalled"); }
 
-        // An unticked mod's DLL is renamed to .dll.off, so BepInEx skips it; ticking renames it back.
+        // An unticked mod's DLL is renamed to .dll.disabled, so BepInEx skips it; ticking renames it back.
         public static void ApplyModChoice(string gameDir, ModEntry mod, bool wanted)
         {
             if (wanted) LauncherSettings.Remove("ModOff." + mod.Id);

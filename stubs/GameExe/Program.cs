@@ -69,13 +69,12 @@ internal static class Player
         {
             case "wait": EngineHost.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
             case "click":
-                var go = EngineHost.Find(arg);
-                if (go == null) Console.WriteLine("no active object " + arg);
-                else if (!EngineHost.Click(go)) Console.WriteLine("nothing to click on " + arg);
+                var go = Pointer.Reach(arg);
+                if (go != null && !EngineHost.Click(go)) Console.WriteLine("nothing to click on " + arg);
                 break;
-            case "hover": Pointer.Hover(EngineHost.Find(arg), arg); break;
+            case "hover": Pointer.Hover(Pointer.Reach(arg)); break;
             case "rclick":
-            case "dclick": Pointer.Click(EngineHost.Find(arg), arg, cmd == "dclick"); break;
+            case "dclick": Pointer.Click(Pointer.Reach(arg), arg, cmd == "dclick"); break;
             case "drag": Pointer.Drag(arg); break;
             case "inspect": Pointer.Inspect(EngineHost.Find(arg), arg); break;
             case "key": foreach (var k in arg.Split('+')) EngineHost.PressKey((KeyCode)Enum.Parse(typeof(KeyCode), k, true)); break;   // "A+B": together
@@ -114,9 +113,21 @@ internal static class Player
 internal static class Pointer
 {
     private static GameObject hovered;
-    internal static void Hover(GameObject go, string name)
+
+    // The named object, when the pointer at its centre reaches it; else what stops it is printed.
+    internal static GameObject Reach(string name)
     {
-        if (go == null) { Console.WriteLine("no active object " + name); return; }
+        var go = EngineHost.Find(name);
+        string cover = EngineHost.CoveredBy(go);
+        if (go == null) Console.WriteLine("no active object " + name);
+        else if (cover != null) Console.WriteLine(name + " is covered by " + cover);
+        else return go;
+        return null;
+    }
+
+    internal static void Hover(GameObject go)
+    {
+        if (go == null) return;
         var data = new UnityEngine.EventSystems.PointerEventData(UnityEngine.EventSystems.EventSystem.current);
         for (var t = hovered != null ? hovered.transform : null; t != null; t = t.parent)
             UnityEngine.EventSystems.ExecuteEvents.Execute(t.gameObject, data, UnityEngine.EventSystems.ExecuteEvents.pointerExitHandler);
@@ -127,7 +138,7 @@ internal static class Pointer
     // A right click, or a double click (a click, then one with clickCount 2).
     internal static void Click(GameObject go, string name, bool twice)
     {
-        if (go == null) { Console.WriteLine("no active object " + name); return; }
+        if (go == null) return;
         bool ok = twice ? EngineHost.Click(go) && EngineHost.Click(go, UnityEngine.EventSystems.PointerEventData.InputButton.Left, 2)
             : EngineHost.Click(go, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
         if (!ok) Console.WriteLine("nothing to click on " + name);
@@ -148,9 +159,8 @@ internal static class Pointer
     {
         string[] p = arg.Split(' ');
         string name = string.Join(" ", p, 0, Math.Max(0, p.Length - 2));
-        var go = EngineHost.Find(name);
-        if (go == null) Console.WriteLine("no active object " + name);
-        else if (!EngineHost.Drag(go, new Vector2(float.Parse(p[p.Length - 2], CultureInfo.InvariantCulture), float.Parse(p[p.Length - 1], CultureInfo.InvariantCulture))))
+        var go = Reach(name);
+        if (go != null && !EngineHost.Drag(go, new Vector2(float.Parse(p[p.Length - 2], CultureInfo.InvariantCulture), float.Parse(p[p.Length - 1], CultureInfo.InvariantCulture))))
             Console.WriteLine("nothing to drag on " + name);
     }
 }

@@ -88,6 +88,11 @@ namespace Mindnight
             var menu = Full("MainMenuScreen", canvas).gameObject.AddComponent<MainMenuScreen>();
             Label(menu.transform, "txtTitle", "MINDNIGHT", 0, 380, 900, 140, 96);
             var buttons = Rect("Buttons", menu.transform, 0, -60, 420, 400);
+            // A column, as the game's menu: a button added beside OPTIONS gets a place of its own.
+            var column = buttons.gameObject.AddComponent<VerticalLayoutGroup>();
+            column.childControlWidth = column.childControlHeight = false;
+            column.childAlignment = TextAnchor.MiddleCenter;
+            column.spacing = 20;
             UButton MenuButton(string name, string label, float y) { var b = Btn(buttons, name, label, 0, y, 400, 70, null); b.gameObject.AddComponent<ButtonOptionalFill>(); return b; }
             menu.btnPlay = MenuButton("btnPlay", "PLAY", 120);
             menu.btnOptions = MenuButton("btnOptions", null, 30);   // the gear icon, no label
@@ -188,7 +193,9 @@ namespace Mindnight
             pm.ChatBubbles = Enumerable.Range(0, 10).Select(i =>
             {
                 var seat = Seat(i);
-                var bubble = Img(bubbles, "ChatBubble" + i, Assets.White, seat.x, seat.y + 150, 240, 60).gameObject.AddComponent<ChatBubble>();
+                var img = Img(bubbles, "ChatBubble" + i, Assets.White, seat.x, seat.y + 150, 240, 60);
+                img.raycastTarget = false;   // a bubble over the next seat doesn't take its clicks
+                var bubble = img.gameObject.AddComponent<ChatBubble>();
                 bubble.txtMessage = Label(bubble.transform, "Text", "", 0, 0, 230, 56, 18);
                 bubble.gameObject.SetActive(false);
                 return bubble;
@@ -209,7 +216,7 @@ namespace Mindnight
             ui.proposals.txtProposalFails = Label(ui.proposals.transform, "txtProposalFails", "0/5", 0, 0, 230, 56, 28);
             ui.txtHackersInSystem = Label(ui.transform, "txtHackersInSystem", "", 0, 360, 800, 40, 24);
 
-            var history = Rect("VoteHistory", ui.transform, -760, 120, 380, 420);
+            var history = Rect("VoteHistory", ui.transform, 760, 120, 380, 420);
             ui.VoteHistory = history.gameObject.AddComponent<VoteHistory>();
             ui.VoteHistory.VoteForIcon = Assets.VoteFor;
             ui.VoteHistory.VoteAgainstIcon = Assets.VoteAgainst;
@@ -227,7 +234,9 @@ namespace Mindnight
             entry.gameObject.SetActive(false);
             ui.VoteHistory.PlayerListEntryPrefab = entry.gameObject;
 
-            ui.ChatControl = Chat(ui.transform, "ChatControl", ChatChannel.game, "GAME", 700, -140, 480, 620);
+            // Bottom left, pivot at its bottom-left corner: Quality Of Life's resize grows it to the right and up.
+            ui.ChatControl = Chat(ui.transform, "ChatControl", ChatChannel.game, "GAME", -940, -520, 380, 620);
+            ((RectTransform)ui.ChatControl.transform).pivot = Vector2.zero;
             ui.ChatControl.chatBox.send = text => PlayManager.Instance?.SendChatOrCommand(text);
 
             var mission = Rect("MissionPhasePanel", ui.transform, 0, -330, 700, 200).gameObject.AddComponent<MissionPhasePanel>();
@@ -254,7 +263,7 @@ namespace Mindnight
             ui.btnContinueToEndScreen = Btn(ui.transform, "btnContinueToEndScreen", "CONTINUE", 0, -330, 300, 70, pm.BackToMainMenu);
             foreach (var b in new[] { ui.btnSubmitTeam, ui.btnSkipTalk, ui.btnContinueToEndScreen }) b.gameObject.SetActive(false);
 
-            var info = Rect("pnlPlayerInfo", ui.transform, -760, -360, 380, 220);
+            var info = Rect("pnlPlayerInfo", ui.transform, 760, -360, 380, 220);
             ui.pnlPlayerInfo = info.gameObject.AddComponent<PlayerInfoPanel>();
             info.gameObject.AddComponent<VerticalLayoutGroup>();
             var item = Rect("PlayerInfoItem", info, 0, 0, 380, 40).gameObject.AddComponent<PlayerInfoItem>();
@@ -337,7 +346,7 @@ namespace Mindnight
             var rt = Rect(name, parent, x, y, w, h);
             var control = rt.gameObject.AddComponent<ChatControl>();
             var group = rt.gameObject.AddComponent<ToggleGroup>();
-            var tabButton = Btn(rt, "btnTab", tab, -w / 2f + 80f, h / 2f - 20f, 160, 40, null);
+            var tabButton = Btn(rt, "btnTab", tab, -w / 2f + 80f, h / 2f + 20f, 160, 40, null);   // above the box: a page covers the box
             var toggle = tabButton.gameObject.AddComponent<ToggleButton>();
             toggle.Button = tabButton;
             toggle.Toggled = true;
@@ -439,6 +448,7 @@ namespace Mindnight
             t.font = Assets.Font;
             t.fontSize = size;
             t.alignment = TextAnchor.MiddleCenter;
+            t.raycastTarget = false;
             t.text = text;
             return t;
         }

@@ -91,7 +91,7 @@ namespace GameTests
             {
                 var run = g.Run(Cmds(HostLobby, "click Row_PLAYER NUMBERS", "click Row_GAME TIMER", "click Row_OTHER MODS", "click Done",
                     "wait 1.2", Game(0), "dump", Chat(2, "before"), "key F8", "wait 1", Chat(2, "after"), Chat(2, "[MG] 0123456789ABCDEF"),
-                    "key F8", "key Escape", "dump", GameEnd, "click btnContinueToEndScreen", "wait 1.5"));
+                    "key F8", "key Escape", "dump", "key Escape", GameEnd, "click btnContinueToEndScreen", "wait 1.5"));
                 string[] d = Dumps(run.Output);
                 Assert.Contains("Tournament rules sent: banned PLAYER NUMBERS, GAME TIMER, OTHER MODS.", run.Log);
                 Assert.Contains("Guy0/txtUsername : 1. ", d[1]);
@@ -158,8 +158,9 @@ namespace GameTests
 
                 File.WriteAllText(manifest, "{\"mods\":[{\"id\":\"QualityOfLife\",\"name\":\"Quality Of Life\",\"version\":\"0.7.0\"},"
                     + "{\"id\":\"MoreGamemodes\",\"name\":\"More Gamemodes\",\"version\":\"0.2.2\"}]}");
-                run = g.Run("wait 1", "dump");
+                run = g.Run("wait 1", "click btnPlay", "dump");
                 Assert.Contains("QolUpdateRequired/Panel/Text : UPDATE REQUIRED", run.Output);
+                Assert.DoesNotContain("Canvas/PlayMenu", run.Output);   // nothing under the blocker opens
                 Assert.Contains("Quality Of Life v0.6.3 (latest: v0.7.0)", run.Output);
                 Assert.DoesNotContain("More Gamemodes v0.2.2 (latest", run.Output);
 

@@ -87,14 +87,15 @@ namespace GameTests
             {
                 const string chat = "Canvas/UI/ChatControl";
                 var run = g.Run(Cmds(Server(Players), "inspect " + chat, "drag QolChatResize 200 150", "inspect " + chat,
-                    "dclick QolChatResize", "inspect " + chat, "drag QolChatResize 0 100", "inspect " + chat,
+                    "dclick QolChatResize", "inspect " + chat, "drag QolChatResize 3000 3000", "inspect " + chat,
                     Panel, "click Row_RESET_CHAT_SIZE", Panel, "inspect " + chat));
                 var sizes = Inspect(run.Output, chat).Select(s => s.Split(' ')[1]).ToArray();
                 Assert.Equal(5, sizes.Length);
+                int Width(string s) => int.Parse(s.Split('x')[0]);
                 int Height(string s) => int.Parse(s.Split('x')[1]);
-                Assert.True(Height(sizes[1]) > Height(sizes[0]), string.Join(" ", sizes));
+                Assert.True(Width(sizes[1]) > Width(sizes[0]) && Height(sizes[1]) > Height(sizes[0]), string.Join(" ", sizes));
                 Assert.Equal(sizes[0], sizes[2]);   // double-click on the handle
-                Assert.Equal(sizes[1], sizes[3]);
+                Assert.Equal("1344x810", sizes[3]); // at most 70 % of the screen's width and 75 % of its height
                 Assert.Equal(sizes[0], sizes[4]);   // RESET CHAT SIZE
             }
         }
@@ -145,7 +146,7 @@ namespace GameTests
                     "recv {\"Type\":\"VotePhaseEnd\",\"VotesFor\":[0,1,2],\"VotesAgainst\":[3,4],\"Passed\":true}",
                     "recv {\"Type\":\"MissionPhaseEnd\",\"Mission\":1,\"Failed\":true,\"NumHacks\":1,\"Proposer\":0}",
                     "rclick Guy1/selectButton", "inspect QolNotesPopup", "click Tag_SUSPECT", "click QolNotesPopup/Notes", "type lied about n1",
-                    "drag QolNotesPopup/Header 100 -50", "inspect QolNotesPopup", "dump",
+                    "drag QolNotesPopup/Header 0 -150", "inspect QolNotesPopup", "dump",
                     "rclick Guy1/selectButton", "dump", "rclick Guy3/selectButton", "dump", "rclick Guy1/selectButton", "inspect QolNotesPopup", "wait 4"));
                 var d = Dumps(run.Output);
                 Assert.Contains("QolNotesPopup/Header/Title : 2. <color=#3FA6EE><noparse>Bo</noparse></color>", d[1]);
@@ -157,7 +158,7 @@ namespace GameTests
                 Assert.Contains("QolNotesPopup/Notes : \n", d[3] + "\n");
                 // The place is kept in whole pixels.
                 var at = Inspect(run.Output, "QolNotesPopup").Select(s => s.Split(' ')[0].Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray()).ToArray();
-                Assert.Equal(new[] { at[0][0] + 100, at[0][1] - 50 }, at[1]);
+                Assert.Equal(new[] { at[0][0], at[0][1] - 150 }, at[1]);
                 Assert.True(System.Math.Abs(at[2][0] - at[1][0]) < 1 && at[2][1] == at[1][1], string.Join(" ", at.Select(a => a[0] + "," + a[1])));
                 Assert.Matches("\"Tag\":3,\"Notes\":\"lied about n1\",\"PopupPlaced\":true", Player(Session(g), 1));
             }

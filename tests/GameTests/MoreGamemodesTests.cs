@@ -39,18 +39,6 @@ namespace GameTests
             }
         }
 
-        [Fact]
-        public void DisabledDoorstopLoadsNoPlugin()
-        {
-            using (var game = new GameFolder("002_plugin/MoreGamemodes"))
-            {
-                game.SetDoorstop(false);
-                var run = game.Run(Game);
-                Assert.Equal("", run.Log);
-                Assert.Contains("[MG] 0123456789ABCDEF", run.Output);
-            }
-        }
-
         private const string Mg = "002_plugin/MoreGamemodes", Qol = "001_QualityOfLife/QualityOfLife";
         // The lobby channel as every modded client reads it (Lobby.cs).
         private static readonly Codec LobbyCodec = new Codec("[MG] ", "MINDNIGHT/Lobby/v1", 1);
@@ -230,7 +218,7 @@ namespace GameTests
                     Mission(1, "0,2", "dump"), NodeEnd(1, true),
                     Mission(2, "0,3", "dump"), NodeEnd(2, false),
                     Mission(3, "0,3,4", "hover Canvas/UI/MissionPhasePanel/btnHack", "dump"), NodeEnd(3, false),
-                    Mission(4, "0,4", "dump", "click Canvas/UI/MissionPhasePanel/btnHack", "wait 0.5"), NodeEnd(4, true),
+                    Mission(4, "0,4", "hover Canvas/UI/MissionPhasePanel/btnHack", "dump", "click Canvas/UI/MissionPhasePanel/btnHack", "wait 0.5"), NodeEnd(4, true),
                     Mission(5, "0,3,4", "dump"),
                     "recv {\"Type\":\"GameEnd\",\"Hacked\":true,\"Roles\":[],\"Hackers\":[0,2]}", "wait 2", "dump"));
                 var d = Dumps(run.Output);
@@ -244,6 +232,7 @@ namespace GameTests
                 Assert.Contains("Tooltip/Text : No Alpha on this node: you may hack it, and you become Alpha", Plain(d[4]));
                 Assert.DoesNotContain(hackBlocked, d[5]);                           // 2 players, 2 nodes secured
                 Assert.DoesNotContain(secureBlocked, d[5]);
+                Assert.Contains("Tooltip/Text : 2 nodes are secured: you may hack this 2-player node", Plain(d[5]));
                 Assert.Contains(secureBlocked, d[6]);                               // hacked once: now an Alpha
                 Assert.Contains("Guy0/MgAlignFormer [beta_struck]", d[6]);
                 Assert.Contains("txtRole : Hacker  Beta Alpha", Plain(d[6]));

@@ -147,6 +147,7 @@ namespace LauncherTests
             Updater.ApplyModChoice(game, qol, false);
             Assert.False(Updater.ModWanted(qol));
             Assert.DoesNotContain(Updater.ModPath(game, qol), LoadedDlls());
+            Assert.True(File.Exists(Updater.ModPath(game, qol) + ".disabled")); // the name the in-game mods panel lists
             Assert.Equal("0.6.3", Updater.InstalledModVersion(game, qol)); // still shown as installed
 
             Updater.ApplyModChoice(game, qol, true);

@@ -444,7 +444,7 @@ namespace MoreGamemodes
                 if (overlay != null) overlay.gameObject.SetActive(false);
             }
             foreach (var t in addedTips)
-                if (t != null) UnityEngine.Object.Destroy(t);
+                if (t != null) UnityEngine.Object.DestroyImmediate(t);
             addedTips.Clear();
         }
 

@@ -74,12 +74,7 @@ namespace UnityEngine
         // the left one is seen pressed for a frame first (GetMouseButtonDown), as the click comes on the release.
         public static bool Click(GameObject go, PointerEventData.InputButton button = PointerEventData.InputButton.Left, int clickCount = 1)
         {
-            if (go == null || !go.activeInHierarchy) return false;
-            for (var t = go.transform; t is not null; t = t.m_Parent)
-            {
-                var g = t.gameObject.GetComponent<CanvasGroup>();
-                if (g != null && g.enabled && !g.blocksRaycasts) return false;
-            }
+            if (go == null || !go.activeInHierarchy || !Raycasts(go.transform)) return false;
             var target = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (target == null) return false;
             var sel = target.GetComponent<Selectable>();
@@ -92,6 +87,26 @@ namespace UnityEngine
             var down = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
             if (down != null) ExecuteEvents.Execute(down, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+            return true;
+        }
+
+        // What the event system's raycast finds at the object's centre when that is not the object, inside it or
+        // holding it: the topmost raycast target, by its canvas' sorting order, then drawing order (later is on top).
+        public static string CoveredBy(GameObject go)
+        {
+            if (go == null || !(go.transform is RectTransform rt)) return null;
+            Vector2 at = rt.TransformPoint(rt.rect.center);
+            Graphic top = null;
+            foreach (var g in Object.FindObjectsOfType<Graphic>())
+                if (g.enabled && g.raycastTarget && g.canvas != null && Raycasts(g.transform)
+                    && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, at) && (top == null || Order(g) >= Order(top))) top = g;
+            return top == null || top.transform.IsChildOf(go.transform) || go.transform.IsChildOf(top.transform) ? null : top.transform.Path;
+        }
+        static int Order(Graphic g) => g.canvas.overrideSorting ? g.canvas.sortingOrder : g.canvas.rootCanvas.sortingOrder;
+        static bool Raycasts(Transform t)
+        {
+            for (; t is not null; t = t.m_Parent)
+                if (t.gameObject.GetComponent<CanvasGroup>() is CanvasGroup g && g.enabled && !g.blocksRaycasts) return false;
             return true;
         }
 
@@ -353,8 +368,8 @@ namespace UnityEngine
             Environment.OSVersion.Platform == PlatformID.Unix ? RuntimePlatform.LinuxPlayer : RuntimePlatform.WindowsPlayer;
         // Nothing is opened here: the request is only logged.
         public static void OpenURL(string url) => Debug.Log("Application.OpenURL: " + url);
-        // Nothing stops here: the host ends the run.
-        public static void Quit() { }
+        // Ends the run as the player's "quit" does.
+        public static void Quit() { EngineHost.Quit(); Environment.Exit(0); }
     }
 
     public static class Debug

@@ -54,6 +54,11 @@ namespace UnityEngine
             if (obj is Transform) { Debug.LogError("Can't destroy Transform component of '" + obj.name + "'."); return; }
             if (!Dead(obj)) EngineHost.destroyQueue.Add(new KeyValuePair<Object, double>(obj, EngineHost.now + t));
         }
+        public static void DestroyImmediate(Object obj)
+        {
+            if (obj is Transform) { Debug.LogError("Can't destroy Transform component of '" + obj.name + "'."); return; }
+            if (!Dead(obj)) obj.Kill();
+        }
         internal virtual void Kill() { destroyed = true; live.Remove(this); }
         internal Object Copy()
         {

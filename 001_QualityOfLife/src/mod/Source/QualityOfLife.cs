@@ -35,7 +35,6 @@ namespace QualityOfLife
     // ─────────────────────────────────────────────────────────────────────────
 
     [HarmonyPatch(typeof(GameSession), "OnMatchUpdate")]
-    [HarmonyAfter("jalnodor.mindnight.moregamemodes")] // its coded lines leave packet.Chat before the replay snapshot
     internal static class Patch_MatchUpdate
     {
         private static void Prefix(MatchUpdatePacket packet)
