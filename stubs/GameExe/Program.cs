@@ -118,11 +118,10 @@ internal static class Pointer
     internal static GameObject Reach(string name)
     {
         var go = EngineHost.Find(name);
+        if (go == null) { Console.WriteLine("no active object " + name); return null; }
         string cover = EngineHost.CoveredBy(go);
-        if (go == null) Console.WriteLine("no active object " + name);
-        else if (cover != null) Console.WriteLine(name + " is covered by " + cover);
-        else return go;
-        return null;
+        if (cover != null) { Console.WriteLine(name + " is covered by " + cover); return null; }
+        return go;
     }
 
     internal static void Hover(GameObject go)

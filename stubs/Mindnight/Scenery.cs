@@ -93,11 +93,11 @@ namespace Mindnight
             column.childControlWidth = column.childControlHeight = false;
             column.childAlignment = TextAnchor.MiddleCenter;
             column.spacing = 20;
-            UButton MenuButton(string name, string label, float y) { var b = Btn(buttons, name, label, 0, y, 400, 70, null); b.gameObject.AddComponent<ButtonOptionalFill>(); return b; }
-            menu.btnPlay = MenuButton("btnPlay", "PLAY", 120);
-            menu.btnOptions = MenuButton("btnOptions", null, 30);   // the gear icon, no label
+            UButton MenuButton(string name, string label) { var b = Btn(buttons, name, label, 0, 0, 400, 70, null); b.gameObject.AddComponent<ButtonOptionalFill>(); return b; }
+            menu.btnPlay = MenuButton("btnPlay", "PLAY");
+            menu.btnOptions = MenuButton("btnOptions", null);   // the gear icon, no label
             Img(menu.btnOptions.transform, "Icon", Assets.White, -160, 0, 36, 36);
-            menu.btnHowToPlay = MenuButton("btnHowToPlay", "HOW TO PLAY", -60);
+            menu.btnHowToPlay = MenuButton("btnHowToPlay", "HOW TO PLAY");
 
             var play = Full("PlayMenu", canvas);
             var matchmaking = play.gameObject.AddComponent<Matchmaking>();
