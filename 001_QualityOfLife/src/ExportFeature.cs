@@ -95,7 +95,7 @@ namespace QualityOfLife
             {
                 Directory.CreateDirectory(Folder);
                 if (Application.platform == RuntimePlatform.WindowsPlayer && lastExport != null && File.Exists(lastExport))
-                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + lastExport + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + lastExport + "\"")?.Dispose();
                 else
                     Application.OpenURL(new Uri(Folder).AbsoluteUri);
             }

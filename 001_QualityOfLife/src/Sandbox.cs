@@ -663,6 +663,7 @@ namespace QualityOfLife
                 if (Time.time - waitStart > 60f || !Active)
                 {
                     Plugin.Log.LogWarning("Sandbox: the game scene did not initialize.");
+                    Disconnect();
                     yield break;
                 }
                 yield return null;

@@ -28,7 +28,7 @@ static class Store {
             File.WriteAllText(tmp, MiniJson.Write(ToJson(Current)), new System.Text.UTF8Encoding(false));
             if (File.Exists(FilePath)) File.Delete(FilePath);
             File.Move(tmp, FilePath);
-        } catch (Exception e) { Plugin.Log.LogWarning($"Session save failed: {e.Message}"); }
+        } catch (Exception e) { dirty = true; Plugin.Log.LogWarning($"Session save failed: {e.Message}"); }
     }
 
     public static SessionData LoadLast() {

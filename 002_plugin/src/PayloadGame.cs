@@ -147,7 +147,7 @@ namespace MoreGamemodes
         private static void Retry()
         {
             PlayManager pm = PlayManager.Instance;
-            if (!MainframeCustom(pm) || !EnoughPlayers(pm) || (On(pm) && ackOk) || Time.time - lastStart < 8f) return;
+            if (!Applies(pm) || !EnoughPlayers(pm) || (On(pm) && ackOk) || Time.time - lastStart < 8f) return;
             if (!On(pm)) Begin(pm, KeyOf(pm));
             Plugin.Log.LogInfo("Payload: retrying the distribution.");
             StartExchange(pm);

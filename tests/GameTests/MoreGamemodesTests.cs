@@ -189,6 +189,25 @@ namespace GameTests
         }
 
         [Fact]
+        public void RetryCommandsStartNoModeTheGameIsNotPlayedIn()
+        {
+            string publicLobby = LobbyInfo(3, false, 0).Replace("\"GameMode\":0}", "\"GameMode\":0,\"Visibility\":1}");
+            foreach (var cmds in new[]
+            {
+                Cmds(Start(5, 0, 0, new int[0], 0), Chat(1, "!alphas")),                  // Alphas not picked
+                Cmds(Start(7, 2, 0, new int[0], 0), Chat(1, "!payload")),                 // Payload not picked
+                Cmds("click btnPlay", "click CustomGames", "wait 0.3", publicLobby,       // refused: bots fill the public lobby
+                    LobbyLine("Bo", true, LobbyCodec.Encode(1, 2, 0)), "wait 0.3", Start(5, 0, 0, new int[0], 1), Chat(1, "!alphas")),
+            })
+            using (var g = new GameFolder(Mg))
+            {
+                var run = g.Run(Cmds(cmds, "wait 5"));
+                Assert.DoesNotContain("retrying the distribution", run.Log);
+                Assert.Empty(Sent(run.Output, "SendChat"));
+            }
+        }
+
+        [Fact]
         public void OfflineAlphasGameHandsOutTheAlignmentsAndRevealsThemAtTheEnd()
         {
             using (var g = new GameFolder(Mg, Qol))

@@ -328,7 +328,7 @@ namespace MoreGamemodes
         static void Retry()
         {
             var pm = PlayManager.Instance;
-            if (!DefaultCustom(pm) || !CountOk(pm) || On(pm) && AllAcked(pm) || Time.time - lastStart < 8f) return;
+            if (!Applies(pm) || !CountOk(pm) || Lobby.LastPublic && HasBots(pm) || On(pm) && AllAcked(pm) || Time.time - lastStart < 8f) return;
             if (!On(pm)) Begin(pm, PayloadGame.KeyOf(pm));
             ackedMask = -1;
             Plugin.Log.LogInfo("Alphas: retrying the distribution.");
