@@ -12,7 +12,7 @@ namespace MindnightModsLauncher
     // for the usual Steam locations.
     internal static class GameLocator
     {
-        static IEnumerable<string> AllDrives()
+        static IEnumerable<string> FixedDrives()
         {
             foreach (DriveInfo drive in DriveInfo.GetDrives())
                 if (drive.DriveType == DriveType.Fixed) yield return drive.RootDirectory.FullName;
@@ -25,26 +25,26 @@ namespace MindnightModsLauncher
             // Every Steam library folder — correct regardless of C: vs D: vs E:.
             foreach (string library in SteamLibraries())
             {
-                string manifest = Path.Combine(library, "steamapps", "appmanifest_667870.acf");
+                string manifest = Path.Combine(library, "steamapps", "appmanifest_" + Info.SteamAppId + ".acf");
                 string folder = "MINDNIGHT";
                 if (File.Exists(manifest))
                 {
-                    Match mm = Regex.Match(SafeRead(manifest), "\"installdir\"\\s+\"([^\"]+)\"");
-                    if (mm.Success) folder = mm.Groups[1].Value;
+                    Match installDir = Regex.Match(SafeRead(manifest), "\"installdir\"\\s+\"([^\"]+)\"");
+                    if (installDir.Success) folder = installDir.Groups[1].Value;
                 }
                 yield return Path.Combine(library, "steamapps", "common", folder);
             }
 
             // Registry: the Steam app's own install location.
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
-                yield return RegValue(Microsoft.Win32.RegistryHive.LocalMachine, view,
-                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App 667870", "InstallLocation");
+                yield return RegValue(RegistryHive.LocalMachine, view,
+                    @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Steam App " + Info.SteamAppId, "InstallLocation");
 
             // A running game wins over guessing. MainModule can throw for a process owned by someone else.
             string fromProcess = null;
             try
             {
-                foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("MINDNIGHT.exe")))
+                foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Info.GameExe)))
                 {
                     fromProcess = Path.GetDirectoryName(p.MainModule.FileName);
                     break;
@@ -55,14 +55,14 @@ namespace MindnightModsLauncher
 
             // Last resort: look under every drive for the usual Steam roots.
             string[] roots = { "SteamLibrary", @"Steam", @"Program Files (x86)\Steam", @"Program Files\Steam", @"Games\Steam", @"Games\SteamLibrary", @"Jeux\Steam", @"Jeux\SteamLibrary" };
-            foreach (string drive in AllDrives())
+            foreach (string drive in FixedDrives())
                 foreach (string root in roots)
                     yield return Path.Combine(drive, root, "steamapps", "common", "MINDNIGHT");
         }
 
         public static bool IsGameDir(string dir)
         {
-            return !string.IsNullOrEmpty(dir) && File.Exists(Path.Combine(dir, "MINDNIGHT.exe"));
+            return !string.IsNullOrEmpty(dir) && File.Exists(Path.Combine(dir, Info.GameExe));
         }
 
         public static string Find()
@@ -75,10 +75,10 @@ namespace MindnightModsLauncher
         public static string SteamPath()
         {
             var spots = new[] {
-                RegValue(Microsoft.Win32.RegistryHive.CurrentUser,  RegistryView.Default,     @"Software\Valve\Steam", "SteamPath"),
-                RegValue(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry32,  @"SOFTWARE\Valve\Steam", "InstallPath"),
-                RegValue(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64,  @"SOFTWARE\Valve\Steam", "InstallPath"),
-                RegValue(Microsoft.Win32.RegistryHive.LocalMachine, RegistryView.Registry64,  @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath")
+                RegValue(RegistryHive.CurrentUser,  RegistryView.Default,     @"Software\Valve\Steam", "SteamPath"),
+                RegValue(RegistryHive.LocalMachine, RegistryView.Registry32,  @"SOFTWARE\Valve\Steam", "InstallPath"),
+                RegValue(RegistryHive.LocalMachine, RegistryView.Registry64,  @"SOFTWARE\Valve\Steam", "InstallPath"),
+                RegValue(RegistryHive.LocalMachine, RegistryView.Registry64,  @"SOFTWARE\WOW6432Node\Valve\Steam", "InstallPath")
             };
             foreach (string spot in spots)
                 if (!string.IsNullOrEmpty(spot) && Directory.Exists(spot)) return spot.Replace('/', '\\');
@@ -95,8 +95,7 @@ namespace MindnightModsLauncher
                                            Path.Combine(steam, "config", "libraryfolders.vdf") })
             {
                 if (!File.Exists(vdf)) continue;
-                string text = SafeRead(vdf);
-                foreach (Match m in Regex.Matches(text, "\"(?:path|\\d+)\"\\s+\"([A-Za-z]:[^\"]+)\""))
+                foreach (Match m in Regex.Matches(SafeRead(vdf), "\"(?:path|\\d+)\"\\s+\"([A-Za-z]:[^\"]+)\""))
                 {
                     string lib = m.Groups[1].Value.Replace(@"\\", @"\");
                     if (Directory.Exists(lib) && seen.Add(lib)) yield return lib;
@@ -104,7 +103,7 @@ namespace MindnightModsLauncher
             }
         }
 
-        static string RegValue(Microsoft.Win32.RegistryHive hive, RegistryView view, string key, string name)
+        static string RegValue(RegistryHive hive, RegistryView view, string key, string name)
         {
             try
             {

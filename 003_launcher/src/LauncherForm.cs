@@ -177,11 +177,11 @@ namespace MindnightModsLauncher
             scrollBar = new Widget { Rect = ScrollRect, Enabled = () => MaxScroll > 0, Draw = DrawScrollbar };
             widgets.Add(scrollBar);
 
-            float lk = PanelRect.Bottom - 30;
-            widgets.Add(LinkWidget(PanelRect.X + 20, lk, false, "[reset mod settings]", Pixel.Warn,
+            float linkY = PanelRect.Bottom - 30;
+            widgets.Add(LinkWidget(PanelRect.X + 20, linkY, false, "[reset mod settings]", Pixel.Warn,
                 ResetModSettings, () => "Puts the settings of every mod back to their defaults. " +
                     "Your notes and the other mod data are not erased."));
-            widgets.Add(LinkWidget(PanelRect.Right - 20, lk, true, "[uninstall all]", Pixel.Hacker,
+            widgets.Add(LinkWidget(PanelRect.Right - 20, linkY, true, "[uninstall all]", Pixel.Hacker,
                 UninstallAll, () => "Removes BepInEx and every mod from the MINDNIGHT folder. " +
                     "Your exported games in Documents are kept."));
             // "update not checked": clickable on the panel, where "Last release:" would be
@@ -263,14 +263,14 @@ namespace MindnightModsLauncher
                         "The launcher updates itself and the mods every time it starts (from cyralin.example). Click to open the download page.",
                 Draw = (g, w) =>
                 {
-                    string vt = "launcher v" + Info.VersionText + "  ";
-                    Pixel.DrawText(g, vt, 16, Pixel.TextDim, w.Rect.X, w.Rect.Y, true);
-                    float lw = w.Rect.X + Pixel.Measure(g, vt, 16).Width;
+                    string version = "launcher v" + Info.VersionText + "  ";
+                    Pixel.DrawText(g, version, 16, Pixel.TextDim, w.Rect.X, w.Rect.Y, true);
+                    float x = w.Rect.X + Pixel.Measure(g, version, 16).Width;
                     string upd; Color uc;
                     LauncherUpdateState(out upd, out uc);
-                    Pixel.DrawText(g, upd + "  ", 16, uc, lw, w.Rect.Y, true);
-                    lw += Pixel.Measure(g, upd + "  ", 16).Width;
-                    Pixel.DrawText(g, "[website]", 16, w.Hover ? Color.White : Pixel.Link, lw, w.Rect.Y, true);
+                    Pixel.DrawText(g, upd + "  ", 16, uc, x, w.Rect.Y, true);
+                    x += Pixel.Measure(g, upd + "  ", 16).Width;
+                    Pixel.DrawText(g, "[website]", 16, w.Hover ? Color.White : Pixel.Link, x, w.Rect.Y, true);
                 },
             });
         }
@@ -370,12 +370,12 @@ namespace MindnightModsLauncher
             Pixel.Fill(g, border, r.Right - 2, r.Y, 2, r.Height);
             string[] lines = { "Tick at least one mod", "to play modded." };
             const float lineH = 22;
-            float lx = r.Y + (r.Height - lines.Length * lineH) / 2;
+            float lineY = r.Y + (r.Height - lines.Length * lineH) / 2;
             foreach (string line in lines)
             {
                 SizeF ls = Pixel.Measure(g, line, 20);
-                Pixel.DrawText(g, line, 20, Pixel.TextGray, r.X + (r.Width - ls.Width) / 2, lx, true);
-                lx += lineH;
+                Pixel.DrawText(g, line, 20, Pixel.TextGray, r.X + (r.Width - ls.Width) / 2, lineY, true);
+                lineY += lineH;
             }
         }
 
@@ -580,7 +580,7 @@ namespace MindnightModsLauncher
             Pixel.Fill(g, Color.FromArgb(190, 0, 0, 0), 0, 0, W, H);
             Pixel.Frame(g, PopupRect, Color.FromArgb(250, 30, 29, 28), Pixel.Warn,
                 Color.FromArgb(255, 60, 48, 10), 3);
-            Pixel.DrawTextCentered(g, "WARNING", LeftX, Pixel.Warn,
+            Pixel.DrawTextCentered(g, "WARNING", 40, Pixel.Warn,
                 new RectangleF(PopupRect.X, PopupRect.Y + 16, PopupRect.Width, 48), false);
 
             string msg = "Your mods are probably not up to date (" + updateProblemText + "). Playing with an " +
@@ -678,15 +678,15 @@ namespace MindnightModsLauncher
             float lh = Pixel.Measure(g, "Ag", 16).Height + 2;
             float tw = 0; foreach (string l in lines) tw = Math.Max(tw, Pixel.Measure(g, l, 16).Width);
             tw += 16;
-            float tht = lines.Count * lh + 16 - 2;
+            float th = lines.Count * lh + 16 - 2;
             float tx = Math.Min(mouse.X + 14, W - tw - 6);
             float ty = mouse.Y + 20;
-            if (ty + tht > 570) ty = mouse.Y - tht - 8;
-            Pixel.Fill(g, Color.FromArgb(235, 18, 18, 20), tx, ty, tw, tht);
+            if (ty + th > 570) ty = mouse.Y - th - 8;
+            Pixel.Fill(g, Color.FromArgb(235, 18, 18, 20), tx, ty, tw, th);
             Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx, ty, tw, 2);
-            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx, ty + tht - 2, tw, 2);
-            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx, ty, 2, tht);
-            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx + tw - 2, ty, 2, tht);
+            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx, ty + th - 2, tw, 2);
+            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx, ty, 2, th);
+            Pixel.Fill(g, Color.FromArgb(255, 90, 90, 90), tx + tw - 2, ty, 2, th);
             for (int i = 0; i < lines.Count; i++)
                 Pixel.DrawText(g, lines[i], 16, Pixel.Text, tx + 8, ty + 8 + i * lh, true);
         }
@@ -978,9 +978,8 @@ namespace MindnightModsLauncher
         {
             foreach (Widget w in rowWidgets) widgets.Remove(w);
             rowWidgets.Clear();
-            foreach (ModRow row in modRows)
+            foreach (ModRow r in modRows)
             {
-                ModRow r = row;
                 Widget w = new Widget
                 {
                     Clip = ListRect,
@@ -1185,8 +1184,8 @@ namespace MindnightModsLauncher
         private void LaunchGame(string message)
         {
             SetStatus(message, Pixel.Agent);
-            try { Process.Start(new ProcessStartInfo("steam://rungameid/667870") { UseShellExecute = true }); }
-            catch { Process.Start(new ProcessStartInfo(Path.Combine(gameDir, "MINDNIGHT.exe")) { UseShellExecute = true, WorkingDirectory = gameDir }); }
+            try { Process.Start(new ProcessStartInfo("steam://rungameid/" + Info.SteamAppId) { UseShellExecute = true }); }
+            catch { Process.Start(new ProcessStartInfo(Path.Combine(gameDir, Info.GameExe)) { UseShellExecute = true, WorkingDirectory = gameDir }); }
             launching = true;
             Thread.Sleep(2500); // give the game time to start before the launcher closes
             BeginInvoke(new Action(Close));

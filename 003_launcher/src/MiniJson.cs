@@ -19,10 +19,10 @@ namespace MindnightModsLauncher
             if (v == null) { sb.Append("null"); return; }
             if (v is string s) { WriteString(sb, s); return; }
             if (v is bool b) { sb.Append(b ? "true" : "false"); return; }
-            if (v is int i) { sb.Append(i.ToString(System.Globalization.CultureInfo.InvariantCulture)); return; }
-            if (v is long l) { sb.Append(l.ToString(System.Globalization.CultureInfo.InvariantCulture)); return; }
-            if (v is double d) { sb.Append(d.ToString("R", System.Globalization.CultureInfo.InvariantCulture)); return; }
-            if (v is System.Collections.Generic.IDictionary<string, object> dict)
+            if (v is int i) { sb.Append(i.ToString(CultureInfo.InvariantCulture)); return; }
+            if (v is long l) { sb.Append(l.ToString(CultureInfo.InvariantCulture)); return; }
+            if (v is double d) { sb.Append(d.ToString("R", CultureInfo.InvariantCulture)); return; }
+            if (v is IDictionary<string, object> dict)
             {
                 sb.Append('{'); bool first = true;
                 foreach (var kv in dict)
@@ -141,7 +141,7 @@ namespace MindnightModsLauncher
                         case 'b': sb.Append('\b'); break;
                         case 'f': sb.Append('\f'); break;
                         case 'u':
-                            sb.Append((char)int.Parse(s.Substring(i, 4), System.Globalization.NumberStyles.HexNumber));
+                            sb.Append((char)int.Parse(s.Substring(i, 4), NumberStyles.HexNumber));
                             i += 4; break;
                         default: sb.Append(e); break;
                     }
