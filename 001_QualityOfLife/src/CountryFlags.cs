@@ -196,7 +196,7 @@ internal static class CountryFlags
         }
         else img = flagCell.GetComponentInChildren<Image>(true);
 
-        lobbyFlags.RemoveAll(kv => kv.Key == null || (UnityEngine.Object)kv.Key == img);
+        lobbyFlags.RemoveAll(kv => kv.Key == null || kv.Key == img);
         lobbyFlags.Add(new KeyValuePair<Image, string>(img, player.SteamId));
         Apply(img, player.SteamId);
     }

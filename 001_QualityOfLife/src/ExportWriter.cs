@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Mindnight;
@@ -42,7 +43,7 @@ namespace QualityOfLife
                 foreach (SlotRole sr in pm.gameEndPacket.Roles) roles[sr.Slot] = sr.Role.ToString().ToUpperInvariant();
 
             b.AppendLine("PLAYERS");
-            foreach (PlayerData p in System.Linq.Enumerable.OrderBy(s.Players, x => x.Number))
+            foreach (PlayerData p in s.Players.OrderBy(x => x.Number))
             {
                 string role = roles.TryGetValue(p.Slot, out string r) ? r : "";
                 string tag = p.Tag > 0 ? "tag: " + Tags.Get(p.Tag).Label : "";
@@ -64,9 +65,9 @@ namespace QualityOfLife
                     int attempt = 1;
                     foreach (ProposeHistory proposal in node.ProposeHistoryList)
                     {
-                        string agreed = Names(proposal.AgreedGuys), refused = Names(proposal.RefusedGuys), for_ = Names(proposal.ProposedPlayers);
+                        string agreed = Names(proposal.AgreedGuys), refused = Names(proposal.RefusedGuys), team = Names(proposal.ProposedPlayers);
                         string vote = proposal.IsCompleted ? " | for: " + agreed + " | against: " + refused : "";
-                        b.AppendLine(string.Format("    #{0} by {1}: [{2}]{3}", attempt++, Game.PlainLabel(proposal.Proposer), for_, vote));
+                        b.AppendLine(string.Format("    #{0} by {1}: [{2}]{3}", attempt++, Game.PlainLabel(proposal.Proposer), team, vote));
                     }
                 }
                 b.AppendLine();
@@ -94,7 +95,7 @@ namespace QualityOfLife
                 b.AppendLine("  Global:");
                 foreach (string line in s.GlobalNotes.Split('\n')) b.AppendLine("    " + line.TrimEnd('\r'));
             }
-            foreach (PlayerData p in System.Linq.Enumerable.OrderBy(s.Players, x => x.Number))
+            foreach (PlayerData p in s.Players.OrderBy(x => x.Number))
             {
                 if (string.IsNullOrEmpty(p.Notes) && p.Tag == 0) continue;
                 b.AppendLine(string.Format("  {0}. {1}{2}:", p.Number, p.Name, p.Tag > 0 ? " [" + Tags.Get(p.Tag).Label + "]" : ""));
@@ -113,7 +114,7 @@ namespace QualityOfLife
         // Players' chat lines are written as "1. Name: ...".
         private static string NumberedFrom(ChatLineData line)
         {
-            PlayerData p = System.Linq.Enumerable.FirstOrDefault(Game.S.Players, x => x.Slot == line.Slot);
+            PlayerData p = Game.S.Players.FirstOrDefault(x => x.Slot == line.Slot);
             if (p == null) return Strip(line.From);
             return string.Format("{0}. {1}: ", p.Number, p.Name);
         }
@@ -121,7 +122,7 @@ namespace QualityOfLife
         private static string Names(List<Guy> guys)
         {
             if (guys == null || guys.Count == 0) return "-";
-            return string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(guys, Game.PlainLabel)));
+            return string.Join(", ", guys.Select(Game.PlainLabel).ToArray());
         }
 
         // Game markup and sprite tags turned into plain text.

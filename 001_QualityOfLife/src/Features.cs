@@ -76,13 +76,13 @@ namespace QualityOfLife
 
         private static readonly System.Collections.Generic.HashSet<string> reported = new System.Collections.Generic.HashSet<string>();
 
-        public static void Safe(string what, Action a, bool once = false, bool show = true, bool softCost = true, bool fatal = true)
+        public static void Safe(string what, Action a, bool once = false, bool show = true)
         {
             try { a(); }
             catch (Exception e)
             {
                 if (once && !reported.Add(what)) return;
-                if (show && softCost && fatal) Plugin.Log.LogError("[" + what + "] " + e); else Plugin.Log.LogWarning("[" + what + "] " + e);
+                if (show) Plugin.Log.LogError("[" + what + "] " + e); else Plugin.Log.LogWarning("[" + what + "] " + e);
             }
         }
     }

@@ -125,12 +125,12 @@ namespace QualityOfLife
         {
             GameOptions o = pm?.GameSession?.Options;
             if (o == null) return "?";
-            string de = MoreGamemodesLink.Mode;
+            string extraMode = MoreGamemodesLink.Mode;
             switch (o.GameMode)
             {
                 case GameMode.BlindHackers: return "BLIND HACKERS";
-                case GameMode.Mainframe: return de == "PAYLOAD" ? "PAYLOAD" : "MAINFRAME";
-                default: return de == "ALPHAS" ? "ALPHAS" : "DEFAULT";
+                case GameMode.Mainframe: return extraMode == "PAYLOAD" ? "PAYLOAD" : "MAINFRAME";
+                default: return extraMode == "ALPHAS" ? "ALPHAS" : "DEFAULT";
             }
         }
     }

@@ -227,8 +227,7 @@ internal static class NotesPopup
         header.gameObject.AddComponent<LayoutElement>().preferredHeight = 32f;
         title = UIKit.Tmp(header, "Title", "", 28f, Theme.White, TextAlignmentOptions.Left);
         UIKit.Stretch(title.rectTransform, 2f, 0f, 36f, 0f);
-        Component closeComp = UIKit.FlatButton(header, "Close", null, 0, Theme.TabIdle, Theme.White, Close);
-        Transform closeT = closeComp.transform;
+        Transform closeT = UIKit.FlatButton(header, "Close", null, 0, Theme.TabIdle, Theme.White, Close).transform;
         UIKit.Place((RectTransform)closeT, new Vector2(1f, 0.5f), new Vector2(1f, 0.5f), Vector2.zero, new Vector2(28f, 28f));
         UIKit.Place(UIKit.Image(closeT, "Icon", PixelArt.CloseIcon(), Color.white, false).rectTransform,
             new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(14f, 14f));

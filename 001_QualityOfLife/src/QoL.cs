@@ -60,7 +60,7 @@ static class Settings {
     public static readonly AlwaysOn GlobalNotes = new AlwaysOn(Ban.NotesAndTags);
     public static readonly AlwaysOn ChatFilter = new AlwaysOn(Ban.ChatFilter);
     public static readonly AlwaysOn ChatExport = new AlwaysOn();          // no switch, no ban
-    public static BepInEx.Configuration.ConfigEntry<bool> AuthFix;
+    public static ConfigEntry<bool> AuthFix;
     public static ConfigEntry<bool> ModPauseMenu;
     public static ConfigEntry<KeyCode> ScreenshotKey;
     public static readonly List<FeatureToggle> Toggles = new List<FeatureToggle>();

@@ -25,7 +25,7 @@ namespace QualityOfLife {
     public string Notes = "";
     public bool PopupPlaced;       // user dragged the note popup somewhere
     public int PopupX, PopupY;
-    public int Align;              // note text alignment
+    public int Align;              // your guess: 1 Alpha, 2 Beta, 0 none
 }
 
 [Serializable] public class ChatLineData {

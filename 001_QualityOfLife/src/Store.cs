@@ -1,9 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using UnityEngine;
 using Mindnight.Packets.Clientbound;
-using MMGame = Mindnight.Game;
 
 namespace QualityOfLife {
 
@@ -34,7 +34,7 @@ static class Store {
     public static SessionData LoadLast() {
         try {
             if (!File.Exists(FilePath)) return null;
-            return FromJson(MiniJson.Read(File.ReadAllText(FilePath)) as System.Collections.Generic.Dictionary<string, object>);
+            return FromJson(MiniJson.Read(File.ReadAllText(FilePath)) as Dictionary<string, object>);
         } catch (Exception e) { Plugin.Log.LogWarning($"Session load failed: {e.Message}"); return null; }
     }
 
@@ -44,19 +44,19 @@ static class Store {
 
     // ---- MiniJson mapping -------------------------------------------------
 
-    static System.Collections.Generic.Dictionary<string, object> ToJson(SessionData s) {
-        var players = new System.Collections.Generic.List<object>();
+    static Dictionary<string, object> ToJson(SessionData s) {
+        var players = new List<object>();
         foreach (var p in s.Players)
-            players.Add(new System.Collections.Generic.Dictionary<string, object> {
+            players.Add(new Dictionary<string, object> {
                 ["Slot"] = p.Slot, ["Name"] = p.Name, ["Color"] = p.Color, ["Number"] = p.Number,
                 ["Tag"] = p.Tag, ["Notes"] = p.Notes, ["PopupPlaced"] = p.PopupPlaced,
                 ["PopupX"] = p.PopupX, ["PopupY"] = p.PopupY, ["Align"] = p.Align });
-        var chat = new System.Collections.Generic.List<object>();
+        var chat = new List<object>();
         foreach (var c in s.Chat)
-            chat.Add(new System.Collections.Generic.Dictionary<string, object> {
+            chat.Add(new Dictionary<string, object> {
                 ["UtcTicks"] = c.UtcTicks, ["TimeKnown"] = c.TimeKnown, ["Slot"] = c.Slot,
                 ["From"] = c.From, ["Message"] = c.Message });
-        return new System.Collections.Generic.Dictionary<string, object> {
+        return new Dictionary<string, object> {
             ["Version"] = 1, ["Key"] = s.Key, ["Map"] = s.Map, ["CreatedUtcTicks"] = s.CreatedUtcTicks,
             ["StartUtcTicks"] = s.StartUtcTicks, ["StartApprox"] = s.StartApprox,
             ["EndUtcTicks"] = s.EndUtcTicks, ["Ended"] = s.Ended, ["Result"] = s.Result,
@@ -64,7 +64,7 @@ static class Store {
             ["Players"] = players, ["Chat"] = chat };
     }
 
-    static SessionData FromJson(System.Collections.Generic.Dictionary<string, object> o) {
+    static SessionData FromJson(Dictionary<string, object> o) {
         if (o == null) return null;
         var s = new SessionData {
             Key = MiniJson.Str(o, "Key"), Map = MiniJson.Str(o, "Map"),
@@ -74,14 +74,14 @@ static class Store {
             GlobalNotes = MiniJson.Str(o, "GlobalNotes"),
             Bans = (int)MiniJson.Long(o, "Bans"), BanMods = (int)MiniJson.Long(o, "BanMods") };
         foreach (var it in MiniJson.List(o, "Players")) {
-            var d = it as System.Collections.Generic.Dictionary<string, object>; if (d == null) continue;
+            var d = it as Dictionary<string, object>; if (d == null) continue;
             s.Players.Add(new PlayerData {
                 Slot = MiniJson.Int(d, "Slot"), Name = MiniJson.Str(d, "Name"), Color = MiniJson.Int(d, "Color"),
                 Number = MiniJson.Int(d, "Number"), Tag = MiniJson.Int(d, "Tag"), Notes = MiniJson.Str(d, "Notes"),
                 PopupPlaced = MiniJson.Bool(d, "PopupPlaced"), PopupX = MiniJson.Int(d, "PopupX"), PopupY = MiniJson.Int(d, "PopupY"), Align = MiniJson.Int(d, "Align") });
         }
         foreach (var it in MiniJson.List(o, "Chat")) {
-            var d = it as System.Collections.Generic.Dictionary<string, object>; if (d == null) continue;
+            var d = it as Dictionary<string, object>; if (d == null) continue;
             s.Chat.Add(new ChatLineData {
                 UtcTicks = MiniJson.Long(d, "UtcTicks"), TimeKnown = MiniJson.Bool(d, "TimeKnown"),
                 Slot = MiniJson.Int(d, "Slot"), From = MiniJson.Str(d, "From"), Message = MiniJson.Str(d, "Message") });

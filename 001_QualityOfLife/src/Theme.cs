@@ -63,10 +63,10 @@ static class Theme {
 
     // A Button of the game's loaded scenes with the button_normal/button_hover sprite swap,
     // used as the style template for the mod's buttons.
-    static UnityEngine.UI.Button buttonTemplate;
-    public static UnityEngine.UI.Button ButtonTemplate() {
+    static Button buttonTemplate;
+    public static Button ButtonTemplate() {
         if (buttonTemplate != null) return buttonTemplate;
-        foreach (var b in Resources.FindObjectsOfTypeAll<UnityEngine.UI.Button>()) {
+        foreach (var b in Resources.FindObjectsOfTypeAll<Button>()) {
             if (b == null || !b.gameObject.scene.IsValid()) continue;
             var img = b.targetGraphic as Image; if (img == null || img.sprite == null) continue;
             if (img.sprite.name != "button_normal" || img.color != Color.white) continue;

@@ -46,7 +46,7 @@ namespace QualityOfLife
             UIKit.Tooltip(go, "Quality Of Life by Jalnodor (mod settings)");
             Plugin.Log.LogInfo("Main menu button added.");
             // Play menu tile
-            Features.Safe("play menu tile", SandboxButtons.InjectPlayMenu, fatal: false);
+            Features.Safe("play menu tile", SandboxButtons.InjectPlayMenu, show: false);
         }
 
         // Pause menu button, in the top right corner of the settings screen, cloned from the

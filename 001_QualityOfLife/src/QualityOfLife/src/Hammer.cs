@@ -253,7 +253,7 @@ namespace QualityOfLife
             Features.Safe("hammer banner", () =>
             {
                 Hammer.OnProposalsChanged(__instance, voteFails);
-            }, softCost: false);
+            }, show: false);
         }
     }
 
@@ -266,7 +266,7 @@ namespace QualityOfLife
 
         private static void Postfix(LoadingManager __instance)
         {
-            Features.Safe("loading tip", () => { Add(__instance); }, softCost: false);
+            Features.Safe("loading tip", () => { Add(__instance); }, show: false);
         }
 
         // The tip is a copy of the game's own tip text, placed under the root canvas.
