@@ -124,16 +124,16 @@ namespace MoreGamemodes
             if (cross != null) return cross;
             var px = new Color32[20 * 20];
             var black = new Color32(0, 0, 0, 255);
-            var red   = new Color32(90, 90, 90, 255);   // grey rim around the black X
+            var grey  = new Color32(90, 90, 90, 255);   // grey rim around the black X
             for (int y = 0; y < 20; y++)
             for (int x = 0; x < 20; x++)
             {
                 int a = Mathf.Abs(x - y), b = Mathf.Abs(x - (19 - y));
                 int d = Mathf.Min(a, b);
-                bool abox = x >= 1 && y >= 1 && x <= 18 && y <= 18;
+                bool inside = x >= 1 && y >= 1 && x <= 18 && y <= 18;
                 Color32 c = new Color32(0, 0, 0, 0);
-                if (abox && d <= 2) c = black;
-                else if (d <= 3)    c = red;
+                if (inside && d <= 2) c = black;
+                else if (d <= 3)    c = grey;
                 px[y * 20 + x] = c;
             }
             return cross = Sprite(px, 20, 20, "mission_block_cross");

@@ -399,24 +399,24 @@ namespace MoreGamemodes
             if (mine != Beta) return;
 
             var team = pm.missionPhaseStartPacket?.Players ?? new int[0];
-            var red = AlphaArt.Word(true);
-            var blue = AlphaArt.Word(false);
+            var alphaWord = AlphaArt.Word(true);
+            var betaWord = AlphaArt.Word(false);
             switch (BetaMayHack(me, team, pm.missionsSucceeded))
             {
                 case BetaChoice.AlphaOnNode:
-                    Block(panel.btnHack, "You are " + blue + " and an " + red + " teammate is on this node: " + blue + " hackers secure when an " + red + " is with them.");
+                    Block(panel.btnHack, "You are " + betaWord + " and an " + alphaWord + " teammate is on this node: " + betaWord + " hackers secure when an " + alphaWord + " is with them.");
                     break;
                 case BetaChoice.TooEarly:
-                    Block(panel.btnHack, "You are " + blue + ": you can't hack a 2-player node before " + BetaMayHackAt + " nodes are secured.");
+                    Block(panel.btnHack, "You are " + betaWord + ": you can't hack a 2-player node before " + BetaMayHackAt + " nodes are secured.");
                     break;
                 case BetaChoice.BigNode:
-                    Tip(panel.btnHack, "No " + red + " on this node: you may hack it, and you become " + red +
+                    Tip(panel.btnHack, "No " + alphaWord + " on this node: you may hack it, and you become " + alphaWord +
                         " for the rest of the game." +
                         (team.Count(s => s != me && IsKnownHacker(pm, s) && AlignmentOf(s) == Beta) > 0
-                            ? " Another " + blue + " is with you: only one of you should hack." : ""));
+                            ? " Another " + betaWord + " is with you: only one of you should hack." : ""));
                     break;
                 case BetaChoice.LateTwoNode:
-                    Tip(panel.btnHack, BetaMayHackAt + " nodes are secured: you may hack this 2-player node, and you become " + red + " for the rest of the game.");
+                    Tip(panel.btnHack, BetaMayHackAt + " nodes are secured: you may hack this 2-player node, and you become " + alphaWord + " for the rest of the game.");
                     break;
             }
         }
@@ -762,8 +762,8 @@ namespace MoreGamemodes
 
             // A converted Beta shows the struck-out Beta before the Alpha.
             var converted = align == Alpha && !InitialAlpha(slot);
-            var suffix = baseText + "  ";
-            var labeled = suffix + (converted ? AlphaArt.Word(false) + " " + AlphaArt.Word(true) : AlphaArt.Word(align == Alpha));
+            var prefix = baseText + "  ";
+            var labeled = prefix + (converted ? AlphaArt.Word(false) + " " + AlphaArt.Word(true) : AlphaArt.Word(align == Alpha));
             if (txt.text != labeled)
             {
                 txt.supportRichText = true;
@@ -784,7 +784,7 @@ namespace MoreGamemodes
                 go.transform.SetParent(txt.transform, false);
                 bar = go.GetComponent<Image>();
                 bar.raycastTarget = false;
-                bar.color = (Color32)new Color32(237, 28, 37, 255);
+                bar.color = new Color32(237, 28, 37, 255);
             }
             else
             {
@@ -793,8 +793,8 @@ namespace MoreGamemodes
             bar.gameObject.SetActive(true);
 
             // Span the Beta word, measured with the row's own settings.
-            var before = TextWidth(txt, suffix);
-            var after = TextWidth(txt, suffix + AlphaArt.Word(false));
+            var before = TextWidth(txt, prefix);
+            var after = TextWidth(txt, prefix + AlphaArt.Word(false));
             var a = txt.alignment;
             var ay = a == TextAnchor.UpperLeft || a == TextAnchor.UpperCenter || a == TextAnchor.UpperRight ? 1f
                    : a == TextAnchor.LowerLeft || a == TextAnchor.LowerCenter || a == TextAnchor.LowerRight ? 0f : 0.5f;
@@ -824,7 +824,7 @@ namespace MoreGamemodes
                 compositionLine = UnityEngine.Object.Instantiate(src, src.transform.parent, false);
                 compositionLine.name = "MgComposition";
                 compositionLine.supportRichText = true;
-                compositionLine.color = (Color)new Color(0.78f, 0.78f, 0.78f, 1f);
+                compositionLine.color = new Color(0.78f, 0.78f, 0.78f, 1f);
                 compositionLine.fontSize = Mathf.RoundToInt(src.fontSize * 0.8f);
                 var tt = compositionLine.GetComponent<TooltipTrigger>() ?? compositionLine.gameObject.AddComponent<TooltipTrigger>();
                 tt.tooltipString = "Alphas mode: every player is Alpha or Beta. Alpha hackers must hack. Beta hackers secure. A Beta may hack only when no Alpha teammate is on the node: on a node of 3 or more players, or on a 2-player node once " + BetaMayHackAt + " nodes are secured. Hacking turns them Alpha for the rest of the game. Hackers know their teammates' alignment.";
@@ -847,18 +847,18 @@ namespace MoreGamemodes
             var align = AlignmentOf(me);
             if (align == 0) return;
             var alpha = align == Alpha;
-            string bad;
+            string alignmentText;
             if (!pm.IsHacker)
             {
-                bad = "Your alignment: " + AlphaArt.Word(alpha) + " (it only binds hackers).";
+                alignmentText = "Your alignment: " + AlphaArt.Word(alpha) + " (it only binds hackers).";
             }
             else if (alpha)
             {
-                bad = "You are " + AlphaArt.Word(true) + ": hack every node you are on.";
+                alignmentText = "You are " + AlphaArt.Word(true) + ": hack every node you are on.";
             }
             else
             {
-                bad = "You are " + AlphaArt.Word(false) + ": secure. Without an " + AlphaArt.Word(true) +
+                alignmentText = "You are " + AlphaArt.Word(false) + ": secure. Without an " + AlphaArt.Word(true) +
                     " on the node, you may hack 3+ nodes (2-player nodes once 2 are secured) and turn " + AlphaArt.Word(true) + ".";
             }
 
@@ -868,8 +868,7 @@ namespace MoreGamemodes
                 var teammates = pm.GameSession.KnownHackers.Where(s => s != me).Select(s => pm.GuyArray[s]).Where(g => g != null).ToList();
                 if (teammates.Count > 0)
                 {
-                    var t = "\nTeammates: " + string.Join(", ", teammates.Select(g => PlainColoredName(g) + " (" + AlphaArt.Word(AlignmentOf(g.Slot) == Alpha) + ")").ToArray()) + ".";
-                    bad += t;
+                    alignmentText += "\nTeammates: " + string.Join(", ", teammates.Select(g => PlainColoredName(g) + " (" + AlphaArt.Word(AlignmentOf(g.Slot) == Alpha) + ")").ToArray()) + ".";
                 }
             }
 
@@ -880,11 +879,11 @@ namespace MoreGamemodes
             {
                 introPanelDone = panel;
                 panel.txtMain.supportRichText = true;
-                panel.txtMain.text = panel.txtMain.text.TrimEnd() + "\n\n" + bad;
+                panel.txtMain.text = panel.txtMain.text.TrimEnd() + "\n\n" + alignmentText;
             }
             // Make room for the longer text.
-            var sampleRt = panel.txtMain.transform.parent as RectTransform;
-            if (sampleRt != null && sampleRt.rect.height < 666f) sampleRt.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 666f);
+            var box = panel.txtMain.transform.parent as RectTransform;
+            if (box != null && box.rect.height < 666f) box.SetSizeWithCurrentAnchors(RectTransform.Axis.Vertical, 666f);
             // Show this panel and hide the other one.
             var other = pm.IsHacker ? pm.ui.pnlIntroGood : pm.ui.pnlIntroBad;
             if (other != null) other.gameObject.SetActive(false);

@@ -26,9 +26,9 @@ namespace MoreGamemodes
 
 		public string Encode(byte kind, byte d0, byte d1)
 		{
-			var nonce = new byte[2];
-			rng.NextBytes(nonce);
-			return Encode(kind, d0, d1, nonce[0], nonce[1]);
+			var pad = new byte[2];
+			rng.NextBytes(pad);
+			return Encode(kind, d0, d1, pad[0], pad[1]);
 		}
 
 		public string Encode(byte kind, byte d0, byte d1, byte d2, byte d3)

@@ -28,13 +28,13 @@ namespace MoreGamemodes
 		{
 			if (packet?.Chat == null) return;
 			var kept = new List<ChatMessage>();
-			foreach (ChatMessage senderset in packet.Chat)
-				if (senderset == null || !IsCoded(senderset.Message)) kept.Add(senderset);
+			foreach (ChatMessage msg in packet.Chat)
+				if (msg == null || !IsCoded(msg.Message)) kept.Add(msg);
 				else
 				{
-					if (senderset.Message.StartsWith("[MG] "))
+					if (msg.Message.StartsWith(SeatMove.Prefix))
 						Plugin.Safe("seat replay", () => SeatMove.OnChat(new ReceiveChatPacket
-						{ Slot = senderset.PlayerSlot, Message = senderset.Message }));
+						{ Slot = msg.PlayerSlot, Message = msg.Message }));
 				}
 			if (kept.Count != packet.Chat.Count)
 			{

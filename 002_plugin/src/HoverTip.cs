@@ -8,23 +8,23 @@ namespace MoreGamemodes
 	internal class HoverTip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
 	{
 		public string Text;
-		private TooltipTrigger key;
+		private TooltipTrigger trigger;
 
 		public void OnPointerEnter(PointerEventData eventData)
 		{
 			TooltipSystem sys = TooltipSystem.Instance;
 			if (sys == null || string.IsNullOrEmpty(Text)) return;
-			if (key == null)
+			if (trigger == null)
 			{
 				// the TooltipTrigger goes on the nearest Graphic
 				Graphic g = GetComponent<Graphic>() ?? GetComponentInChildren<Graphic>();
-				key = (g != null ? g.gameObject : gameObject).AddComponent<TooltipTrigger>();
-				key.enabled = false;   // its own hover code must never run
+				trigger = (g != null ? g.gameObject : gameObject).AddComponent<TooltipTrigger>();
+				trigger.enabled = false;   // its own hover code must never run
 			}
 			Canvas canvas = GetComponentInParent<Canvas>();
 			if (canvas == null) return;
 
-			sys.ShowTooltip(key, canvas.rootCanvas, Text, false, false);
+			sys.ShowTooltip(trigger, canvas.rootCanvas, Text, false, false);
 
 			// the tip draws above every other canvas
 			Tooltip shown = sys.activeTooltip;
@@ -42,7 +42,7 @@ namespace MoreGamemodes
 		private void OnDisable() { Hide(); }
 		private void Hide()
 		{
-			if (key != null && TooltipSystem.Instance != null) TooltipSystem.Instance.HideTooltip(key);
+			if (trigger != null && TooltipSystem.Instance != null) TooltipSystem.Instance.HideTooltip(trigger);
 		}
 	}
 }

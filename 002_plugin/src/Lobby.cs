@@ -47,16 +47,16 @@ namespace MoreGamemodes
         private static bool lastPublic;
         private static readonly Def[] Defs = new[]
         {
-            new Def { Mode = Mode.Payload, Label = "Payload", Server = GameMode.MainframeMode, Min = 7, Max = 8,
+            new Def { Mode = Mode.Payload, Label = "Payload", Server = GameMode.MainframeMode, Min = PayloadGame.MinPlayers, Max = 8,
                 OnText = "[PAYLOAD] Game mode set to Payload: MAINFRAME + the Payload role. Every player needs the More Gamemodes mod.",
                 OffText = "[PAYLOAD] Payload mode is off.",
-                Description = n => "MAINFRAME + the Payload, an agent who sees the Admin and the Scriptie. 7 or 8 players, everyone needs More Gamemodes." + Warning(n, 7, 8) },
-            new Def { Mode = Mode.Alphas, Label = "Alphas", Server = GameMode.AgentVsHacker, Min = 5, Max = 7,
+                Description = n => "MAINFRAME + the Payload, an agent who sees the Admin and the Scriptie. 7 or 8 players, everyone needs More Gamemodes." + Warning(n, PayloadGame.MinPlayers, 8) },
+            new Def { Mode = Mode.Alphas, Label = "Alphas", Server = GameMode.AgentVsHacker, Min = AlphasGame.MinPlayers, Max = AlphasGame.MaxPlayers,
                 OnText = "[ALPHAS] Game mode set to Alphas: DEFAULT + Alpha / Beta alignments. Every player needs the More Gamemodes mod.",
                 OffText = "[ALPHAS] Alphas mode is off.",
                 Description = n => "<color=#8C8C8C>(experimental)</color> DEFAULT + " + AlphaArt.Word(true) + " / " + AlphaArt.Word(false)
                                    + ": Alpha hackers hack, Beta hackers secure. 5 to 7 players, everyone needs More Gamemodes."
-                                   + (n is >= 5 and <= 7 ? "\n" + n + " players: " + AlphasGame.CompositionText(n, true) + "." : Warning(n, 5, 7)) },
+                                   + (n is >= AlphasGame.MinPlayers and <= AlphasGame.MaxPlayers ? "\n" + n + " players: " + AlphasGame.CompositionText(n, true) + "." : Warning(n, AlphasGame.MinPlayers, AlphasGame.MaxPlayers)) },
         };
         private static Mode mode;
         // A mode stays live only in the lobby it was announced in. Null means no mode.
@@ -246,7 +246,7 @@ namespace MoreGamemodes
             var cfg = Config(screenRef);
             int humans = PlayerCount(cfg);
             int players = Effective(humans);
-            bool botsShown = BotsInPublic(cfg);
+            bool botFilled = BotsInPublic(cfg);
             if (HarmonyLib.Traverse.Create(drp).Field("m_Items").GetValue() is not System.Collections.IList items) return;
             for (int i = 0; i < items.Count && i < drp.options.Count; i++)
             {
@@ -256,7 +256,7 @@ namespace MoreGamemodes
                 var toggle = item.Property("toggle").GetValue<Toggle>();
                 var text = item.Property("text").GetValue<Text>();
                 bool fits = def == null || players >= def.Min && players <= def.Max;
-                bool wanted = def == null || (fits && !botsShown);
+                bool wanted = def == null || (fits && !botFilled);
                 if (toggle != null) toggle.interactable = wanted;
                 string span = def == null ? "" : def.Min == def.Max ? def.Min + "" : def.Min + "-" + def.Max;
                 string range = span + " players";

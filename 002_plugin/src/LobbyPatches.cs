@@ -73,9 +73,9 @@ namespace MoreGamemodes
         private static bool Prefix(string text)
         {
             string send = null;
-            string kind = text?.Trim().ToLowerInvariant();
-            if (kind == "/payload") send = "!payload";
-            if (kind == "/alphas") send = "!alphas";
+            string command = text?.Trim().ToLowerInvariant();
+            if (command == "/payload") send = "!payload";
+            if (command == "/alphas") send = "!alphas";
             if (send == null) return true;
             Plugin.Safe("slash retry", () => Mindnight.NetworkManager.Instance?.SendChat(send));
             return false;

@@ -36,7 +36,7 @@ namespace MoreGamemodes
             PayloadMissing = 4, // the Payload shouts: not both names arrived
         }
 
-        // round B happens about 1.5 s in, round C about 2.8 s in
+        // round 2 happens about 1.5 s in, round 3 about 2.8 s in
         public const float Round2 = 1.5f;
         public const float Round3 = 2.8f;
 
@@ -240,9 +240,9 @@ namespace MoreGamemodes
             if (!On(pm)) return;
             gameEnded = true;
             // close the intro panel if it is still open
-            pnlIntro verdict = pm.ui?.pnlIntroGood;
-            if (verdict != null && verdict.transform.parent.gameObject.activeSelf)
-                verdict.transform.parent.gameObject.SetActive(false);
+            pnlIntro intro = pm.ui?.pnlIntroGood;
+            if (intro != null && intro.transform.parent.gameObject.activeSelf)
+                intro.transform.parent.gameObject.SetActive(false);
         }
 
         private static string PlainColoredName(Guy g)

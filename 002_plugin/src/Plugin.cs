@@ -10,7 +10,7 @@ namespace MoreGamemodes
 {
     // More Gamemodes: optional hidden roles for custom games, coordinated between
     // the clients that run this mod over coded chat messages.
-    [BepInPlugin("jalnodor.mindnight.moregamemodes", "More Gamemodes", "0.2.2")]
+    [BepInPlugin(ModInfo.Guid, ModInfo.Name, ModInfo.Version)]
     public class Plugin : BaseUnityPlugin
     {
         internal static Plugin Instance;
@@ -20,7 +20,7 @@ namespace MoreGamemodes
         {
             Instance = this;
             Log = Logger;
-            new Harmony("jalnodor.mindnight.moregamemodes").PatchAll(typeof(Plugin).Assembly);
+            new Harmony(ModInfo.Guid).PatchAll(typeof(Plugin).Assembly);
             Log.LogInfo("More Gamemodes 0.2.2 by Jalnodor loaded.");
         }
 
@@ -49,10 +49,10 @@ namespace MoreGamemodes
 
         public static void Tick()
         {
-            bool inGame = PlayManager.Instance == null;
+            bool inMenus = PlayManager.Instance == null;
             if (line == null)
             {
-                if (!inGame) return;
+                if (!inMenus) return;
                 GameObject group = GameObject.Find("MindnightModBadges");
                 if (group == null || group.transform.childCount == 0) return;
                 line = UnityEngine.Object.Instantiate(group.transform.GetChild(0).gameObject, group.transform, false);
@@ -60,7 +60,7 @@ namespace MoreGamemodes
                 UnityEngine.UI.Text t = line.GetComponentInChildren<UnityEngine.UI.Text>(true);
                 if (t != null) t.text = "More Gamemodes v0.2.2  <color=#6A6A6A>loaded</color>";
             }
-            if (line.activeSelf != inGame) line.SetActive(inGame);
+            if (line.activeSelf != inMenus) line.SetActive(inMenus);
         }
     }
 }

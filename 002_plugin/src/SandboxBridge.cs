@@ -14,7 +14,7 @@ namespace MoreGamemodes
     internal static class SandboxBridge
     {
         private static Type bridge;
-        private static bool requested;
+        private static bool registered;
         private static int attempts;
         private static float nextAttempt;
         private static readonly System.Random rng = new System.Random();
@@ -27,14 +27,14 @@ namespace MoreGamemodes
         ///          are available.</summary>
         public static void Tick()
         {
-            if (requested || attempts >= 15 || Time.unscaledTime < nextAttempt) return;
+            if (registered || attempts >= 15 || Time.unscaledTime < nextAttempt) return;
             attempts++;
             nextAttempt = Time.unscaledTime + 2f;
 
             bridge = AccessTools.TypeByName("QualityOfLife.SandboxBridge");
             if (bridge == null) return;
             bridge.GetField("MoreGamemodesAvailable", BindingFlags.Static | BindingFlags.Public)?.SetValue(null, true);
-            requested = true;
+            registered = true;
             Plugin.Log.LogInfo("More Gamemodes: QualityOfLife found, its offline test game offers the PAYLOAD and ALPHAS modes.");
         }
 
@@ -77,7 +77,7 @@ namespace MoreGamemodes
                                    : PayloadGame.Kind.Nothing;
                 BotChat(slot, PayloadGame.Encode(k, slot == admin ? payload : -1));
             }
-            while (Time.time < t0 + 1.5f)
+            while (Time.time < t0 + PayloadGame.Round2)
             {
                 if (!Running(pm)) yield break;
                 yield return null;
@@ -92,8 +92,7 @@ namespace MoreGamemodes
                     : PayloadGame.Kind.Nothing;
                 BotChat(slot, PayloadGame.Encode(k, -1));
             }
-            const float ackAt = 2.8f;
-            while (Time.time < t0 + ackAt + 0.1f)
+            while (Time.time < t0 + PayloadGame.Round3 + 0.1f)
             {
                 if (!Running(pm)) yield break;
                 yield return null;

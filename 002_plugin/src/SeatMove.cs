@@ -57,7 +57,7 @@ namespace MoreGamemodes
         public static void OnChat(ReceiveChatPacket packet)
         {
             if (packet?.Message == null || !codec.Decode(packet.Message, out byte kind,
-                out byte lx, out byte lh, out byte ly, out byte lk)) return;
+                out byte xLo, out byte xHi, out byte yLo, out byte yHi)) return;
             var pm = PlayManager.Instance;
             if (pm == null || pm.PlayerParent == null || pm.GuyArray == null ||
                 packet.Slot < 0 || packet.Slot >= pm.GuyArray.Length) return;
@@ -66,19 +66,19 @@ namespace MoreGamemodes
 
             var seat = SeatOf(pm, guy);
             Vector3 target = seat.Home;
-            bool room = kind == (byte)Kind.Move;
-            if (room)
+            bool moved = kind == (byte)Kind.Move;
+            if (moved)
             {
                 var rect = pm.PlayerParent.rect;
-                var spot = new Vector2(rect.xMin + (lx | lh << 8) / 65535f * rect.width,
-                                       rect.yMin + (ly | lk << 8) / 65535f * rect.height);
+                var spot = new Vector2(rect.xMin + (xLo | xHi << 8) / 65535f * rect.width,
+                                       rect.yMin + (yLo | yHi << 8) / 65535f * rect.height);
                 target = pm.PlayerParent.TransformPoint(spot);
                 target.z = seat.Home.z;   // keeps the guy at its seat's depth
             }
             if (seat.Tween != null) Plugin.Instance.StopCoroutine(seat.Tween);
             seat.Tween = Plugin.Instance.StartCoroutine(Slide(pm, guy, seat, target));
             if (guy == pm.localGuy)
-                ShowBackButton(pm, seat, room);
+                ShowBackButton(pm, seat, moved);
         }
 
         private static bool IsOwner(PlayManager pm) =>
@@ -143,7 +143,7 @@ namespace MoreGamemodes
                 var colors = button.colors;
                 colors.highlightedColor = new Color(1.6f, 1.6f, 1.6f, 1f);
                 button.colors = colors;
-                button.onClick.AddListener((UnityEngine.Events.UnityAction)SendBack);
+                button.onClick.AddListener(SendBack);
                 var hint = pm.ui != null ? pm.ui.txtHackersInSystem : null;
                 var label = new GameObject("Text", typeof(RectTransform), typeof(UnityEngine.UI.Text)).GetComponent<UnityEngine.UI.Text>();
                 label.transform.SetParent(backButton.transform, false);
