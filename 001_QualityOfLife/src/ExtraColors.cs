@@ -51,8 +51,8 @@ internal static class ExtraColors
     // Whether the named skin (or its female version when asked for) has a palette for the color.
     public static bool Supports(string skin, bool female, int color)
     {
-        var the = AccountControl.Instance?.SkinDataList?.Items?.FirstOrDefault(s => s != null && s.InternalName == skin);
-        if (the is not SkinData data) return false;
+        var item = AccountControl.Instance?.SkinDataList?.Items?.FirstOrDefault(s => s != null && s.InternalName == skin);
+        if (item is not SkinData data) return false;
         if (female && data.FemaleVersion != null) data = data.FemaleVersion;
         return data.ColorPalettes != null && data.ColorPalettes.Count > color + 1;
     }

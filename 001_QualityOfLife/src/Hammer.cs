@@ -304,7 +304,7 @@ namespace QualityOfLife
             {
                 DebugCapture = false;
                 VoteHistoryDump.DumpTransform(holder);
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Shot());
+                Plugin.Instance.StartCoroutine(Shot());
             }
         }
 
@@ -324,17 +324,17 @@ namespace QualityOfLife
 
         public static void Tick()
         {
-            bool gameplay = PlayManager.Instance == null && !Sandbox.Active;
+            bool inMenus = PlayManager.Instance == null && !Sandbox.Active;
             if (line == null)
             {
-                if (!gameplay)
+                if (!inMenus)
                     return;
                 Build();
             }
-            if (line.gameObject.activeSelf != gameplay)
-                line.gameObject.SetActive(gameplay);
+            if (line.gameObject.activeSelf != inMenus)
+                line.gameObject.SetActive(inMenus);
             // The panel closes once play is under way.
-            if (!gameplay && ModsPanel.IsOpen)
+            if (!inMenus && ModsPanel.IsOpen)
                 ModsPanel.Close();
         }
 
@@ -392,10 +392,10 @@ namespace QualityOfLife
             hg.childControlHeight = true;
             hg.childForceExpandWidth = false;
             hg.childForceExpandHeight = false;
-            LayoutElement idle = UIKit.Image(line, "Dot", PixelArt.Pip(Theme.Hex("#3DD13D")), Color.white, false)
+            LayoutElement dot = UIKit.Image(line, "Dot", PixelArt.Pip(Theme.Hex("#3DD13D")), Color.white, false)
                 .gameObject.AddComponent<LayoutElement>();
-            idle.preferredWidth = 14f;
-            idle.preferredHeight = 14f;
+            dot.preferredWidth = 14f;
+            dot.preferredHeight = 14f;
             Text t = UIKit.Text(line, "Text", "Quality Of Life v0.6.3  <color=#6A6A6A>loaded</color>",
                 20, Theme.Hex("#B4B4B4"), TextAnchor.MiddleLeft);
             t.horizontalOverflow = HorizontalWrapMode.Overflow;

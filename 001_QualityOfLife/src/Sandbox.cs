@@ -623,7 +623,7 @@ namespace QualityOfLife
             bool extraColors = n > 8 && ExtraColors.Ensure();
             for (int v = 0; v < n; v++)
             {
-                int color = extraColors ? v % MaxPlayers : v % 8;
+                int color = extraColors ? v % ExtraColors.Count : v % 8;
                 bool female = v % 2 == 1;
                 string skin = v == LocalSlot ? LocalSkin() : skins[rng.Next(skins.Count)];
                 if (!ExtraColors.Supports(skin, female, color))
@@ -852,21 +852,21 @@ namespace QualityOfLife
         // The role the sandbox deals the local player: the chosen role if it fits the mode and the
         // player count, otherwise a random draw. In MAINFRAME and PAYLOAD a Hacker seat can turn out
         // Nuker or Scriptie and an Agent seat Admin or Payload.
-        private static string ResolveRole(int n, int hc)
+        private static string ResolveRole(int n, int hackerCount)
         {
             if (ForceLocalHacker) { ForceLocalHacker = false; return RoleHacker; }
             if (LocalRole != RoleRandom && RoleAllowed(Mode, LocalRole, n)) return LocalRole;
-            bool mg = Mode == ModeMainframe || Mode == ModePayload;
-            if (rng.Next(n) < hc)
+            bool mainframeRoles = Mode == ModeMainframe || Mode == ModePayload;
+            if (rng.Next(n) < hackerCount)
             {
-                if (!mg) return RoleHacker;
-                int r = rng.Next(hc);
+                if (!mainframeRoles) return RoleHacker;
+                int r = rng.Next(hackerCount);
                 if (r == 0) return RoleNuker;
                 if (r == 1 && n >= 7) return RoleScriptie;
                 return RoleHacker;
             }
-            if (!mg) return RoleAgent;
-            int s = rng.Next(n - hc);
+            if (!mainframeRoles) return RoleAgent;
+            int s = rng.Next(n - hackerCount);
             if (s == 0) return RoleAdmin;
             if (s == 1 && Mode == ModePayload) return RolePayload;
             return RoleAgent;
@@ -874,7 +874,7 @@ namespace QualityOfLife
         // A player's loyalty for MoreGamemodes: a turned Beta counts as Alpha (1), 0 when unknown.
         private static int Alignment(int slot)
         {
-            if (turnedAlpha.Contains(slot)) return 1;
+            if (turnedAlpha.Contains(slot)) return AlignArt.Alpha;
             try
             {
                 var t = HarmonyLib.AccessTools.TypeByName("MoreGamemodes.Api");
@@ -890,10 +890,10 @@ namespace QualityOfLife
         {
             if (Mode != ModeAlphas) return team.Length != 2 || !Chance(0.35);
             int role = Alignment(slot);   // 1 Alpha, 2 Beta, 0 Hacker
-            if (role == 1) return true;
-            if (role == 2)
+            if (role == AlignArt.Alpha) return true;
+            if (role == AlignArt.Beta)
             {
-                if (team.Any(o => o != slot && IsHacker(o) && Alignment(o) == 1)) return false;
+                if (team.Any(o => o != slot && IsHacker(o) && Alignment(o) == AlignArt.Alpha)) return false;
                 if ((team.Length < 3 && securedSoFar < 2) || betaHacked || !Chance(0.5)) return false;
                 betaHacked = true;
                 turnedAlpha.Add(slot);

@@ -79,19 +79,19 @@ namespace QualityOfLife
 
         private static void SelectCount(int n)
         {
-            if (mode == "PAYLOAD" && n < 7) n = 7;
-            if (mode == "ALPHAS") n = Mathf.Clamp(n, 5, 7);
+            if (mode == "PAYLOAD" && n < Sandbox.PayloadMinPlayers) n = Sandbox.PayloadMinPlayers;
+            if (mode == "ALPHAS") n = Mathf.Clamp(n, Sandbox.AlphasMinPlayers, Sandbox.AlphasMaxPlayers);
             players = n;
             foreach (var kv in countBgs)
             {
                 if (kv.Value == null) continue;
-                bool off = mode == "PAYLOAD" ? kv.Key >= 7
-                         : mode == "ALPHAS" ? kv.Key >= 5 && kv.Key <= 7
+                bool allowed = mode == "PAYLOAD" ? kv.Key >= Sandbox.PayloadMinPlayers
+                         : mode == "ALPHAS" ? kv.Key >= Sandbox.AlphasMinPlayers && kv.Key <= Sandbox.AlphasMaxPlayers
                          : true;
-                kv.Value.color = kv.Key == n ? Theme.Hex("#3DD13D") : off ? Theme.TabIdle : Theme.Hex("#0E0E0E");
-                Button off_b;
-                if (countButtons.TryGetValue(kv.Key, out off_b) && off_b != null)
-                    off_b.interactable = off;
+                kv.Value.color = kv.Key == n ? Theme.Hex("#3DD13D") : allowed ? Theme.TabIdle : Theme.Hex("#0E0E0E");
+                Button button;
+                if (countButtons.TryGetValue(kv.Key, out button) && button != null)
+                    button.interactable = allowed;
             }
             // The count can change the role list, for instance the Scriptie.
             RefreshRoles();
@@ -110,7 +110,7 @@ namespace QualityOfLife
                 if (modeLabels.TryGetValue(kv.Key, out lbl) && lbl != null)
                 {
                     lbl.supportRichText = true;
-                    lbl.text = sel ? (kv.Key == "ALPHAS" ? kv.Key + "\n<size=13>(experimental)</size>" : kv.Key) : ModeText(kv.Key);
+                    lbl.text = sel ? (kv.Key == "ALPHAS" ? kv.Key + "\n<size=13>" + Experimental + "</size>" : kv.Key) : ModeText(kv.Key);
                     lbl.color = sel ? Theme.Hex("#161616") : Color.white;
                 }
             }
@@ -156,12 +156,11 @@ namespace QualityOfLife
             }
             roleBgs.Clear();
             roleButtons.Clear();
-            foreach (var id in Sandbox.RolesFor(mode))
+            foreach (var r in Sandbox.RolesFor(mode))
             {
-                string r = id;
                 var b = UIKit.FlatButton(roleRow, "Role_" + r, r, 19, Theme.TabIdle, Theme.White,
                     delegate { roleByMode[mode] = r; RefreshRoles(); });
-                roleBgs[r] = (Image)(object)b.targetGraphic;
+                roleBgs[r] = (Image)b.targetGraphic;
                 roleButtons[r] = b;
                 if (r == "RANDOM") UIKit.Tooltip(b.targetGraphic.gameObject, "Your role is drawn like in a real game.");
                 if (r == "SCRIPTIE") UIKit.Tooltip(b.targetGraphic.gameObject, "The Scriptie only exists from 7 players.");
@@ -223,9 +222,8 @@ namespace QualityOfLife
             modeLabels.Clear();
             foreach (string m in new string[] { "DEFAULT", "BLIND HACKER", "MAINFRAME", "PAYLOAD", "ALPHAS" })
             {
-                string mm = m;
-                var b = UIKit.FlatButton(modes, "Mode_" + m, m, 19, Theme.TabIdle, Theme.White, delegate { SelectMode(mm); });
-                modeBgs[m] = (Image)(object)b.targetGraphic;
+                var b = UIKit.FlatButton(modes, "Mode_" + m, m, 19, Theme.TabIdle, Theme.White, delegate { SelectMode(m); });
+                modeBgs[m] = (Image)b.targetGraphic;
                 modeLabels[m] = b.GetComponentInChildren<Text>();
                 if (m == "PAYLOAD") payloadMode = b.gameObject;
                 if (m == "ALPHAS") alphasMode = b.gameObject;
@@ -256,11 +254,11 @@ namespace QualityOfLife
             ch.childForceExpandHeight = true;
             countBgs.Clear();
             countButtons.Clear();
-            for (int n = 5; n <= 10; n++)
+            for (int n = Sandbox.MinPlayers; n <= Sandbox.MaxPlayers; n++)
             {
                 int count = n;
                 var b = UIKit.FlatButton(counts, "P" + n, n + "P", 26, Theme.TabIdle, Theme.White, delegate { SelectCount(count); });
-                countBgs[n] = (Image)(object)b.targetGraphic;
+                countBgs[n] = (Image)b.targetGraphic;
                 countButtons[n] = b;
             }
             warning = Line(card, "", 20, Theme.Hex("#E6BE28"), 26);

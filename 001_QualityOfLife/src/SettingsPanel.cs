@@ -15,8 +15,8 @@ internal static class SettingsPanel {
 	const float SubRowHeight = 30f;
 	const string DefaultHint = "Hover an option to see what it does.";
 	static readonly string[][] Columns = new[] {
-		new[] { "PLAYERS", "GAME" },
-		new[] { "CHAT", "MISCELLANEOUS" },
+		new[] { Settings.CatPlayers, Settings.CatGame },
+		new[] { Settings.CatChat, Settings.CatMisc },
 	};
 
 	// One row per toggle and per choice; refreshed whenever the panel opens.
@@ -108,7 +108,7 @@ internal static class SettingsPanel {
 		sizer.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
 		AddText(panel, "Quality of Life mod", 52, Theme.White, 52f);
-		AddText(panel, "by Jalnodor   v0.6.3", 22, Theme.TextGray, ColumnGap);
+		AddText(panel, "by Jalnodor   v0.6.3", 22, Theme.TextGray, 28f);
 
 		var columnsRow = UIKit.Rect("Columns", panel);
 		var columns = columnsRow.gameObject.AddComponent<HorizontalLayoutGroup>();
@@ -255,9 +255,9 @@ internal static class SettingsPanel {
 
 		int steps = Mathf.Max(1, (t.Max - t.Min) / Mathf.Max(1, t.Step));
 		var slider = UIKit.Slider(row.transform, "Slider", 0f, steps, (float)(t.Choice.Value - t.Min) / Mathf.Max(1, t.Step), true, v => {
-			int value2 = t.Min + Mathf.RoundToInt(v) * t.Step;
-			if (t.Choice.Value != value2) t.Choice.Value = value2;
-			value.text = value2 + t.Suffix;
+			int picked = t.Min + Mathf.RoundToInt(v) * t.Step;
+			if (t.Choice.Value != picked) t.Choice.Value = picked;
+			value.text = picked + t.Suffix;
 		});
 		var r = (RectTransform)slider.transform;
 		r.anchorMin = new Vector2(1f, 0f);
@@ -314,9 +314,9 @@ internal static class SettingsPanel {
 		var label = UIKit.Text(row.transform, "Label", t.Label.Trim(), sub ? 22 : 28, sub ? Theme.TextGray : Theme.White, TextAnchor.MiddleLeft);
 		float labelX = (t.Entry != null ? textX + SubRowHeight : textX);
 		UIKit.Stretch(label.rectTransform, labelX + AddIcon(row.transform, t, labelX), 0f, 0f, 0f);
-		var r = row.gameObject.AddComponent<QolHover>();
-		r.OnEnter = () => { if (hint != null) hint.text = t.Banned ? BannedHint : t.Hint; };
-		r.OnExit = () => { if (hint != null) hint.text = DefaultHint; };
+		var hover = row.gameObject.AddComponent<QolHover>();
+		hover.OnEnter = () => { if (hint != null) hint.text = t.Banned ? BannedHint : t.Hint; };
+		hover.OnExit = () => { if (hint != null) hint.text = DefaultHint; };
 
 		rowToggles.Add(t);
 		rowChecks.Add(check);

@@ -98,7 +98,7 @@ namespace QualityOfLife
                 {
                     if (info?.Instance == null) continue;
                     var guid = info.Metadata?.GUID;
-                    if (guid == "jalnodor.mindnight.qualityoflife" || guid == MoreGamemodesGuid) continue;
+                    if (guid == Plugin.Guid || guid == MoreGamemodesGuid) continue;
                     var asm = info.Instance.GetType().Assembly;
                     foreach (var m in targets)
                     {
@@ -138,7 +138,7 @@ namespace QualityOfLife
             int modBans = HostModBans.Value & AllModsMask;
             if (bans == 0 && modBans == 0 || Game.Restored) return; // nothing banned, or loaded match
 
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(SendRules(pm, bans, modBans));
+            Plugin.Instance.StartCoroutine(SendRules(pm, bans, modBans));
         }
 
         // Clears the game-scoped ban state when the scene is left.
@@ -248,7 +248,7 @@ namespace QualityOfLife
             sendAt = Time.unscaledTime + 1.0f;
             if (sendScheduled || Plugin.Instance == null) return;
             sendScheduled = true;
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(LobbySend());
+            Plugin.Instance.StartCoroutine(LobbySend());
         }
 
         static IEnumerator LobbySend()
@@ -256,7 +256,7 @@ namespace QualityOfLife
             while (Time.unscaledTime < sendAt) yield return null;
             sendScheduled = false;
             if (!lobbyHost || NetworkManager.Instance == null || PlayManager.Instance != null) yield break;
-            NetworkManager.Instance.Send((IPacket)new LobbyMessagePacket()
+            NetworkManager.Instance.Send(new LobbyMessagePacket()
             {
                 Message = Encode(HostBans.Value & AllMask, HostModBans.Value & AllModsMask),
             });

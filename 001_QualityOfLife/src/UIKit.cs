@@ -219,19 +219,19 @@ namespace QualityOfLife
     public class QolTooltip : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler
     {
         public string Text;
-        private TooltipTrigger key;
+        private TooltipTrigger trigger;
 
         public void OnPointerEnter(PointerEventData eventData)
         {
             var sys = TooltipSystem.Instance;
             var canvas = GetComponentInParent<Canvas>();
             if (sys == null || canvas == null || string.IsNullOrEmpty(Text)) return;
-            if (key == null)
+            if (trigger == null)
             {
-                key = gameObject.AddComponent<TooltipTrigger>();
-                key.enabled = false;   // its own hover code must never run
+                trigger = gameObject.AddComponent<TooltipTrigger>();
+                trigger.enabled = false;   // its own hover code must never run
             }
-            sys.ShowTooltip(key, canvas.rootCanvas, Text, false, false);
+            sys.ShowTooltip(trigger, canvas.rootCanvas, Text, false, false);
             var shown = sys.activeTooltip;
             if (shown == null) return;
             // Above the overlay (31500), as MoreGamemodes' tips.
@@ -246,7 +246,7 @@ namespace QualityOfLife
 
         private void Hide()
         {
-            if (key != null && TooltipSystem.Instance != null) TooltipSystem.Instance.HideTooltip(key);
+            if (trigger != null && TooltipSystem.Instance != null) TooltipSystem.Instance.HideTooltip(trigger);
         }
     }
 }

@@ -236,7 +236,7 @@ namespace QualityOfLife
                 var node = nodes[ni];
                 if (ni > 0) {
                     Put(Img(table, "Separator", white, SeparatorColor, false).rectTransform, x + NodeGap, 0, SeparatorWidth, bodyHeight);
-                    x += MinRowHeight;
+                    x += NodeGap * 2f + SeparatorWidth;
                 }
 
                 var list = props[node];
@@ -245,13 +245,13 @@ namespace QualityOfLife
                 int chosen = ChosenIndex(node, list);
 
                 // node header, tinted with the paint of the node state
-                var ni0 = Img(table, "Node" + node.NodeNumber, white, NodeColor(node.State), false);
-                Put(ni0.rectTransform, x, 0, width, nodeHeaderHeight);
+                var nodeHeader = Img(table, "Node" + node.NodeNumber, white, NodeColor(node.State), false);
+                Put(nodeHeader.rectTransform, x, 0, width, nodeHeaderHeight);
                 string nodeText = width >= headerFont * 3.2f ? "Node " + node.NodeNumber : "N" + node.NodeNumber;
-                var ntxt = UIKit.Text(ni0.transform, "Text", nodeText, headerFont, Theme.White, TextAnchor.MiddleCenter);
-                UIKit.Stretch(ntxt.rectTransform, 0, 0, 0, 0);
-                ntxt.horizontalOverflow = HorizontalWrapMode.Overflow;
-                ntxt.raycastTarget = false;
+                var nodeLabel = UIKit.Text(nodeHeader.transform, "Text", nodeText, headerFont, Theme.White, TextAnchor.MiddleCenter);
+                UIKit.Stretch(nodeLabel.rectTransform, 0, 0, 0, 0);
+                nodeLabel.horizontalOverflow = HorizontalWrapMode.Overflow;
+                nodeLabel.raycastTarget = false;
 
                 // a node that was never up gets one blank foursquare per player, the way
                 // the original vote history draws it
@@ -305,7 +305,7 @@ namespace QualityOfLife
         private static void MeasureCells(Vector2 size, int columns, int nodeCount)
         {
             float available = size.x - nameWidth - 4f;
-            float gaps = Mathf.Max(0, nodeCount - 1) * MinRowHeight + Mathf.Max(0, columns - nodeCount) * CellSpacing;
+            float gaps = Mathf.Max(0, nodeCount - 1) * (NodeGap * 2f + SeparatorWidth) + Mathf.Max(0, columns - nodeCount) * CellSpacing;
             cellWidth = Mathf.Floor(Mathf.Clamp((available - gaps) / Mathf.Max(1, columns), MinCellWidth, MaxCellWidth));
         }
 
@@ -358,10 +358,10 @@ namespace QualityOfLife
         {
             if (list.Count == 0) return -1;
             // a node that was secured or hacked went up with its last proposal
-            bool reset = node.State == NodeState.Hacked || node.State == NodeState.Secured;
+            bool finished = node.State == NodeState.Hacked || node.State == NodeState.Secured;
             var last = list[list.Count - 1];
             bool accepted = last.AgreedGuys != null && last.RefusedGuys != null && last.AgreedGuys.Count > last.RefusedGuys.Count;
-            return reset || accepted ? list.Count - 1 : -1;
+            return finished || accepted ? list.Count - 1 : -1;
         }
 
         // the paint the game gives each node state, from the control itself
