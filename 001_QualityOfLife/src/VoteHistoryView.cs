@@ -27,6 +27,8 @@ namespace QualityOfLife
         private const float RowSpacing = 2f;
         // the separator that distinguish nodes from each other.
         private const float SeparatorWidth = 2f;
+        // from one node to the next: a gap, the separator, a gap.
+        private const float NodeSpacing = NodeGap * 2f + SeparatorWidth;
         private static readonly Color SeparatorColor = new Color(1f, 1f, 1f, 0.35f);
         // the height of the node header and of the proposal header, in player rows.
         private const float NodeHeaderRows = 1.3f;
@@ -236,7 +238,7 @@ namespace QualityOfLife
                 var node = nodes[ni];
                 if (ni > 0) {
                     Put(Img(table, "Separator", white, SeparatorColor, false).rectTransform, x + NodeGap, 0, SeparatorWidth, bodyHeight);
-                    x += NodeGap * 2f + SeparatorWidth;
+                    x += NodeSpacing;
                 }
 
                 var list = props[node];
@@ -305,7 +307,7 @@ namespace QualityOfLife
         private static void MeasureCells(Vector2 size, int columns, int nodeCount)
         {
             float available = size.x - nameWidth - 4f;
-            float gaps = Mathf.Max(0, nodeCount - 1) * (NodeGap * 2f + SeparatorWidth) + Mathf.Max(0, columns - nodeCount) * CellSpacing;
+            float gaps = Mathf.Max(0, nodeCount - 1) * NodeSpacing + Mathf.Max(0, columns - nodeCount) * CellSpacing;
             cellWidth = Mathf.Floor(Mathf.Clamp((available - gaps) / Mathf.Max(1, columns), MinCellWidth, MaxCellWidth));
         }
 
